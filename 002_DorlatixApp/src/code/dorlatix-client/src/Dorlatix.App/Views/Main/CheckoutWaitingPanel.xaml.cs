@@ -1,0 +1,16 @@
+using System;
+using Microsoft.UI.Xaml.Controls;
+using Dorlatix.App.ViewModels;
+
+namespace Dorlatix.App.Views.Main;
+
+public sealed partial class CheckoutWaitingPanel : UserControl
+{
+    public CheckoutWaitingPanel(MainViewModel viewModel)
+    {
+        ViewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
+        InitializeComponent();
+    }
+
+    public MainViewModel ViewModel { get; }
+}

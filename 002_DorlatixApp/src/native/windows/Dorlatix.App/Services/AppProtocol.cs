@@ -1,0 +1,10 @@
+namespace Dorlatix.App.Services;
+
+internal enum ProtocolAction
+{
+    None,
+
+    RegisterForUser,
+
+    RemoveStaleUser,
+}
