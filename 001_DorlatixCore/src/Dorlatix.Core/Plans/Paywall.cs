@@ -69,7 +69,7 @@ public static class PixPaywall
 
 	/// The Pix top-up price, for an account that can top up in Brazil.
 	public static long? TopUpCents(AccountSnapshot? account, string? region)
-		=> account is { CanTopUp: true, Pix.TopUp: long cents } && IsBrazil(account, region)
+		=> account is { CanTopUp: true, Pix.TopUpCents: long cents } && IsBrazil(account, region)
 			? cents
 			: null;
 
