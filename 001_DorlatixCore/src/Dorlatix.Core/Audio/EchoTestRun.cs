@@ -103,10 +103,10 @@ public static class EchoTestRun
         ArgumentNullException.ThrowIfNull(clip);
         ArgumentNullException.ThrowIfNull(timeProvider);
 
-        using var render = new WasapiRenderEndpoint(speaker, new WasapiRenderOptions(LowLatency: true));
+        using var render = new WasapiRenderEndpoint(speaker, new WasapiRenderOptions());
         using var capture = new WasapiCaptureEndpoint(
             mic,
-            new WasapiCaptureOptions(EchoCancelWith: echoCancellation ? speaker : null));
+            new WasapiCaptureOptions(EchoReference: echoCancellation ? speaker : null));
 
         var resampled = Resample(clip, clipRate, render.SampleRate);
         var clipSeconds = resampled.Length / render.SampleRate;

@@ -3,6 +3,12 @@ using NAudio.Wave;
 
 namespace Dorlatix.Core.Audio;
 
+/// <summary>Knobs for <see cref="WasapiCaptureEndpoint"/>.</summary>
+/// <param name="EchoReference">
+/// The playback endpoint whose sound the capture cancels; null for none.
+/// </param>
+public sealed record WasapiCaptureOptions(AudioDevice? EchoReference = null);
+
 /// <summary>
 /// Capture through the OS mixer in shared mode, event-driven. Each buffer is converted to mono
 /// frames in the stream's format before it is handed to <see cref="FramesAvailable"/>.
