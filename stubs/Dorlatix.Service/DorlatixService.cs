@@ -148,6 +148,7 @@ public static class DorlatixService
         app.MapGet("/_test/accounts/{token}/code", (string token, Accounts accounts) =>
             accounts.ByToken(token) is { } account ? Results.Ok(new { code = account.Code }) : SignedOut());
 
+        app.MapRelay();
         return app;
     }
 

@@ -1,6 +1,7 @@
 // Stands in for the Windows audio service's endpoint list: the endpoints come from a device file
 // (NAudio.Wasapi.devices.json beside the program, or the file DORLATIX_AUDIO_DEVICES names), and
-// changes to that file or calls to Add/Remove raise the notification clients' events.
+// the Dorlatix Audio driver's two endpoints are listed while its stand-in serves, and changes to
+// that file, to the driver's presence or calls to Add/Remove raise the notification clients' events.
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -57,6 +58,7 @@ public static class StandInDevices
     };
 
     private static IReadOnlyList<StandInEndpoint>? _fromFile;
+    private static bool _driverServes;
     private static FileSystemWatcher? _watcher;
 
     /// <summary>The device file: DORLATIX_AUDIO_DEVICES, else the one shipped beside the program.</summary>
@@ -83,8 +85,10 @@ public static class StandInDevices
                         throw new COMException($"the audio device file {FilePath} could not be read: {e.Message}", ServiceNotRunning);
                     }
                     Watch();
+                    _driverServes = DorlatixDriver.Watch(serves => Change(() => _driverServes = serves));
                 }
-                return [.. _fromFile.Concat(_added).Where(endpoint => !_removed.Contains(endpoint.Id))];
+                return [.. _fromFile.Concat(_added).Concat(_driverServes ? DorlatixDriver.Endpoints : [])
+                    .Where(endpoint => !_removed.Contains(endpoint.Id))];
             }
         }
     }

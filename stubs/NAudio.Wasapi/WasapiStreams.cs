@@ -2,7 +2,8 @@
 // Each stream runs on its own thread, paced by the real clock in 10 ms periods, in the endpoint's
 // float mix format. What a playback endpoint plays is heard by the recording endpoint its "to"
 // names (a cable's other end, or the microphone in the room) within the same process; a
-// recording endpoint also plays its WAV file. There is no echo canceller.
+// recording endpoint also plays its WAV file. The Dorlatix Audio driver's endpoints carry their
+// streams to and from the driver stand-in instead. There is no echo canceller.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
@@ -94,6 +95,7 @@ public sealed class WasapiRecorder : IDisposable
     private readonly bool _echoReference;
     private readonly float[] _play;
     private readonly PacedStream _stream;
+    private DorlatixDriverStream? _driver;
     private long _position;
 
     internal WasapiRecorder(StandInEndpoint endpoint, bool echoReference, bool lowLatency)
@@ -103,7 +105,7 @@ public sealed class WasapiRecorder : IDisposable
         LowLatencyActive = lowLatency;
         WaveFormat = Endpoints.MixFormat(endpoint);
         _play = endpoint.Play is null ? [] : Endpoints.ReadMono(endpoint.Play, endpoint.Rate);
-        _stream = new PacedStream(endpoint.Id, () => _position = Clock.Frames(endpoint.Rate), Period, Stopped);
+        _stream = new PacedStream(endpoint.Id, Starting, Period, Stopped);
     }
 
     public WaveFormat WaveFormat { get; }
@@ -144,7 +146,14 @@ public sealed class WasapiRecorder : IDisposable
         {
             mono[i] = _play[(_position + i) % _play.Length];
         }
-        Bus.Of(_endpoint.Id).Read(_position, mono);
+        if (_driver is { } driver)
+        {
+            driver.Capture(mono);
+        }
+        else
+        {
+            Bus.Of(_endpoint.Id).Read(_position, mono);
+        }
 
         var interleaved = new float[frames * _endpoint.Channels];
         for (var i = 0; i < interleaved.Length; i++)
@@ -155,7 +164,18 @@ public sealed class WasapiRecorder : IDisposable
         _position += frames;
     }
 
-    private void Stopped(Exception? error) => RecordingStopped?.Invoke(this, new StoppedEventArgs(error));
+    private void Starting()
+    {
+        _position = Clock.Frames(_endpoint.Rate);
+        _driver = DorlatixDriverStream.Open(_endpoint.Id);
+    }
+
+    private void Stopped(Exception? error)
+    {
+        _driver?.Dispose();
+        _driver = null;
+        RecordingStopped?.Invoke(this, new StoppedEventArgs(error));
+    }
 }
 
 /// <summary>Render to a playback endpoint, a buffer ahead of the clock, into its WAV file and the recording endpoint it reaches.</summary>
@@ -167,6 +187,7 @@ public sealed class WasapiPlayer : IDisposable
     private readonly Lock _writerLock = new();
     private IWaveProvider? _source;
     private WaveFileWriter? _writer;
+    private DorlatixDriverStream? _driver;
     private long _position;
 
     internal WasapiPlayer(StandInEndpoint endpoint, int latencyMilliseconds, bool lowLatency)
@@ -176,7 +197,7 @@ public sealed class WasapiPlayer : IDisposable
         LowLatencyActive = lowLatency;
         _bufferFrames = endpoint.Rate * latencyMilliseconds / 1000;
         DeviceMixFormat = Endpoints.MixFormat(endpoint);
-        _stream = new PacedStream(endpoint.Id, () => _position = Clock.Frames(endpoint.Rate), Period, Stopped);
+        _stream = new PacedStream(endpoint.Id, Starting, Period, Stopped);
     }
 
     public WaveFormat DeviceMixFormat { get; }
@@ -232,7 +253,7 @@ public sealed class WasapiPlayer : IDisposable
             _writer?.Write(bytes);
         }
 
-        if (_endpoint.To is { } to)
+        if (_endpoint.To is not null || _driver is not null)
         {
             var samples = MemoryMarshal.Cast<byte, float>(bytes);
             var mono = new float[frames];
@@ -240,13 +261,25 @@ public sealed class WasapiPlayer : IDisposable
             {
                 mono[i / _endpoint.Channels] += samples[i] * _endpoint.Gain / _endpoint.Channels;
             }
-            Bus.Of(to).Mix(_position, mono);
+            if (_endpoint.To is { } to)
+            {
+                Bus.Of(to).Mix(_position, mono);
+            }
+            _driver?.Render(mono);
         }
         _position += frames;
     }
 
+    private void Starting()
+    {
+        _position = Clock.Frames(_endpoint.Rate);
+        _driver = DorlatixDriverStream.Open(_endpoint.Id);
+    }
+
     private void Stopped(Exception? error)
     {
+        _driver?.Dispose();
+        _driver = null;
         using (_writerLock.EnterScope())
         {
             _writer?.Flush();

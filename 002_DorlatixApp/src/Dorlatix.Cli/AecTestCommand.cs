@@ -40,8 +40,8 @@ internal static class AecTestCommand
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(output);
         Log.Verbose = options.Verbose;
-        var mic = Resolve(options.Mic, AudioDeviceKind.Input, "--mic");
-        var speaker = Resolve(options.Speaker, AudioDeviceKind.Output, "--speaker");
+        var mic = Resolve(options.Mic, AudioDeviceKind.Recording, "--mic");
+        var speaker = Resolve(options.Speaker, AudioDeviceKind.Playback, "--speaker");
         var (clip, clipRate, clipLabel) = LoadClip(options.File, options.Seconds);
         var intro = FormattableString.Invariant(
             $"Playing {clipLabel} ({clip.Length / clipRate:F1} s) on {speaker.Name} while recording {mic.Name} — plain first...");

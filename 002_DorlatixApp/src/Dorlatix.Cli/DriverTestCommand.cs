@@ -31,8 +31,8 @@ internal static class DriverTestCommand
         if (channel is null)
             return 1;
 
-        var systemCapture = AudioDevices.FindVirtual(AudioDevices.List(AudioDeviceKind.Capture), "Dorlatix Microphone");
-        var systemRender = AudioDevices.FindVirtual(AudioDevices.List(AudioDeviceKind.Render), "Dorlatix Speaker");
+        var systemCapture = AudioDevices.FindVirtual(AudioDevices.List(AudioDeviceKind.Recording), "Dorlatix Microphone");
+        var systemRender = AudioDevices.FindVirtual(AudioDevices.List(AudioDeviceKind.Playback), "Dorlatix Speaker");
         output.WriteLine(FormattableString.Invariant($"Dorlatix Audio driver: installed (interface {channel.GetStatus().Version})"));
 
         using var driverOutput = new DorlatixDriverOutputEndpoint(channel);

@@ -51,11 +51,11 @@ internal static class LoopbackTestCommand
         ArgumentNullException.ThrowIfNull(output);
         Log.Verbose = options.Verbose;
 
-        var speaker = AudioDevices.Find(options.Device, AudioDeviceKind.Input);
+        var speaker = AudioDevices.Find(options.Device, AudioDeviceKind.Playback);
         AudioDevice cable;
         try
         {
-            cable = CablePair.FindRecordingEnd(speaker, AudioDevices.List(AudioDeviceKind.Output));
+            cable = CablePair.FindRecordingEnd(speaker, AudioDevices.List(AudioDeviceKind.Recording));
         }
         catch (ArgumentException error)
         {

@@ -7,8 +7,8 @@ public sealed record TranslationOptions(string TargetLanguage)
     /// <summary>Transcribe your own speech alongside the translation, on the same connection.</summary>
     public bool TranscribeInput { get; init; } = true;
 
-    /// <summary>The noise reduction profile applied to the input; near-field by default.</summary>
-    public string NoiseReduction { get; init; } = "near_field";
+    /// <summary>The noise reduction profile applied to the input; near-field by default, none when null.</summary>
+    public string? NoiseReduction { get; init; } = "near_field";
 
     /// <summary>The OpenAI realtime translation model a session connects to.</summary>
     public string Model { get; init; } = "gpt-realtime-translate";

@@ -154,7 +154,7 @@ public sealed class Translator : IAsyncDisposable
     public TranslatorConfig Config => _config;
 
     /// <summary>The real microphone; carries outgoing capture and incoming voice-over.</summary>
-    public AudioDevice Microphone { get; }
+    public AudioDevice? Microphone { get; }
 
     /// <summary>
     /// The real loudspeaker; plays the other side's audio to the user and carries outgoing voice-over.
@@ -189,6 +189,13 @@ public sealed class Translator : IAsyncDisposable
     /// <summary>The streams of both directions' pipelines, outgoing first.</summary>
     public IReadOnlyList<StreamStatus> Streams =>
         Directions.SelectMany(d => _pipelines[(int)d]?.Streams ?? Enumerable.Empty<StreamStatus>()).ToList();
+
+    /// <summary>Whether your microphone is captured with the speaker as its echo reference.</summary>
+    public bool EchoCancellationActive => Volatile.Read(ref _endpoints[(int)Direction.Outgoing])?.EchoCancellationActive ?? false;
+
+    /// <summary>The frames a direction's buffers dropped since the call began, across rebuilds.</summary>
+    public RingDrops Drops(Direction direction) =>
+        _retiredDrops[(int)direction] + (Volatile.Read(ref _pipelines[(int)direction])?.Drops ?? default);
 
     /// <summary>
     /// The speech time the retired streams have held back from their ducking since the call began,
@@ -357,8 +364,8 @@ public sealed class Translator : IAsyncDisposable
                     SilenceGate = _config.SilenceGate,
                     NormalizeInput = direction == Direction.Incoming && _config.NormalizeIncoming,
                     NormalizerResponse = direction == Direction.Incoming && _config.GroupCall
-                        ? InputNormalizer.Response.Group
-                        : InputNormalizer.Response.Callback,
+                        ? InputNormalizer.Response.Room
+                        : InputNormalizer.Response.Call,
                     VoiceOverGainDb = voiceOver?.IdleDb,
                     VoiceOverDuckDb = voiceOver?.DuckDb,
                 },
@@ -643,7 +650,7 @@ public sealed class Translator : IAsyncDisposable
         _rebuilding = true;
         var directions = _lost.Order().ToArray();
         var retired = directions.Select(Retire).ToList();
-        RestartAsync(directions, retired);
+        _ = RestartAsync(directions, retired);
     }
 
     async Task RestartAsync(

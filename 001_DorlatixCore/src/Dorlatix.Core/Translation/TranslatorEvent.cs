@@ -16,7 +16,7 @@ public abstract record TranslatorEvent
 	/// </summary>
 	/// <param name="State">New state the translator is in.</param>
 	/// <param name="Message">Status or error message.</param>
-	public sealed record StateChanged(TranslatorState State, string Message) : TranslatorEvent;
+	public sealed record StateChanged(TranslatorState State, string? Message) : TranslatorEvent;
 
 	/// <summary>
 	/// Indicates a transcript line. A given utterance may fire multiple times;

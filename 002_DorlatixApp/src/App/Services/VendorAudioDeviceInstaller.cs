@@ -69,7 +69,7 @@ public sealed class VendorAudioDeviceInstaller : IAudioDeviceInstaller
         request.Headers.UserAgent.Add(new ProductInfoHeaderValue("Dorlatix", AppVersion.Semantic));
         Log.Info($"audio devices: downloading {package.Name} from {package.Download}");
         if (!await VerifiedDownload.SaveAsync(
-                _http, request, zip, package.Sha256, knownLength: 0, progress, cancellationToken: cancellationToken))
+                _http, request, zip, package.Sha256, sizeHint: 0, progress, null, cancellationToken))
         {
             Log.Warn($"audio devices: {package.FileName} did not match its SHA-256");
             throw new AudioDeviceSetupException(

@@ -30,7 +30,7 @@ public sealed partial class PaywallViewModel : ObservableObject, IDisposable
     readonly Func<string> _pcRegion;
 
     /// <summary>The trigger for the window being open (default: the user, from the tray menu).</summary>
-    public PaywallTrigger Trigger { get; private set; } = PaywallTrigger.Tray;
+    public PaywallTrigger Trigger { get; private set; } = PaywallTrigger.Upgrade;
 
     /// <summary>Which trigger the page is showing under — the one it was asked under, or onboarding's
     /// while there is no account yet.</summary>
@@ -78,8 +78,8 @@ public sealed partial class PaywallViewModel : ObservableObject, IDisposable
 
     public bool IsYearly
     {
-        get => Plan == PlanChoice.Annual;
-        set { if (value) Plan = PlanChoice.Annual; }
+        get => Plan == PlanChoice.Yearly;
+        set { if (value) Plan = PlanChoice.Yearly; }
     }
 
     /// <summary>The offer for the Account — without the trial once it was refused.</summary>
@@ -267,14 +267,14 @@ public sealed partial class PaywallViewModel : ObservableObject, IDisposable
     {
         switch (Paywall.Landing(session.Baseline, _account.Account))
         {
-            case PaywallLanding.Started:
+            case PaywallLanding.SubscriptionTrialStarted:
                 // "You're enabled" — on success, not on paying (the site's order). Deliberately no
                 // automatic Continue: a user who just paid reads a silent close as a broken payment.
                 Session = null;
                 StopPoll();
                 Phase = PaywallPhase.Started;
                 break;
-            case PaywallLanding.Declined:
+            case PaywallLanding.PlanStarted:
                 // What was asked for is what they have: the page stays for someone else.
                 Session = null;
                 Leave();

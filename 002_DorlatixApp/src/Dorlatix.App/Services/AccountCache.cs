@@ -140,7 +140,7 @@ public sealed class AccountCache
             var plain = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(plain);
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException or PlatformNotSupportedException)
         {
             // A truncated or foreign file reads as "nothing cached" — the same as
             // first launch, which is always safe.
@@ -156,7 +156,7 @@ public sealed class AccountCache
         {
             sealed_ = ProtectedData.Protect(Encoding.UTF8.GetBytes(text), Entropy, DataProtectionScope.CurrentUser);
         }
-        catch (CryptographicException e)
+        catch (Exception e) when (e is CryptographicException or PlatformNotSupportedException)
         {
             Log.Warn($"could not write {Path.GetFileName(path)}: {e.Message}");
             return;

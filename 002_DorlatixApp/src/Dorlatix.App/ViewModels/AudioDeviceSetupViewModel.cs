@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.UI.Dispatching;
 using Dorlatix.App.Services;
 using Dorlatix.Core;
 using Dorlatix.Core.Audio;
@@ -22,14 +21,16 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
     private readonly DevicesViewModel _devices;
     private readonly IAudioDeviceInstaller _installer;
     private readonly ITelemetry _telemetry;
+    private readonly IUiThread _ui;
     private readonly HashSet<CablePackage> _installed = [];
 
     public AudioDeviceSetupViewModel(
-        DevicesViewModel devices, IAudioDeviceInstaller installer, ITelemetry telemetry
+        DevicesViewModel devices, IAudioDeviceInstaller installer, ITelemetry telemetry, IUiThread ui
     ) {
         _devices = devices ?? throw new ArgumentNullException(nameof(devices));
         _installer = installer ?? throw new ArgumentNullException(nameof(installer));
         _telemetry = telemetry ?? throw new ArgumentNullException(nameof(telemetry));
+        _ui = ui ?? throw new ArgumentNullException(nameof(ui));
         devices.PropertyChanged += OnDevicesChanged;
     }
 
@@ -97,14 +98,19 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
         Error = null;
 
         ProgressCallback onProgress = (received, total) =>
-            _ = DispatcherQueue.GetForCurrentThread().TryEnqueue(() => OnProgress(received, total));
+            _ui.Post(() => OnProgress(received, total));
 
         try {
             var driver = _installer.Driver;
             if (driver is null) {
                 Stage = AudioDeviceSetupStage.Downloading;
                 foreach (var package in Offered) {
-                    await _installer.InstallAsync(package, onProgress, cancellationToken);
+                    var setup = await _installer.DownloadAsync(package, onProgress.Invoke, cancellationToken);
+                    Stage = AudioDeviceSetupStage.Installing;
+                    if (await _installer.RunElevatedAsync(setup, package.Arguments, cancellationToken) == SetupOutcome.Cancelled) {
+                        Fail(L10n.Get("Installation was cancelled."), "installation cancelled", cancelled: true);
+                        return;
+                    }
                     _installed.Add(package);
                     NotifyText();
                 }
@@ -121,7 +127,10 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
         }
 
         Log.Info("audio devices: installed, waiting for Windows to take them");
-        var appeared = await _installer.DevicesAppearedAsync(cancellationToken);
+        var appeared = true;
+        foreach (var package in _installed) {
+            appeared &= await _installer.DeviceAppearedAsync(package.Device, package.Kind, cancellationToken);
+        }
 
         _devices.Refresh();
         _telemetry.Track("Audio Install Completed", new Dictionary<string, object> {
@@ -146,9 +155,9 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
             }
 
             // Exit code 0 doesn't mean Windows has taken it yet.
-            var input = await _installer.DeviceAppearedAsync("Dorlatix Microphone", AudioDeviceKind.Microphone, cancellationToken);
+            var input = await _installer.DeviceAppearedAsync("Dorlatix Microphone", AudioDeviceKind.Recording, cancellationToken);
             if (input) {
-                input = await _installer.DeviceAppearedAsync("Dorlatix Speaker", AudioDeviceKind.Speaker, cancellationToken);
+                input = await _installer.DeviceAppearedAsync("Dorlatix Speaker", AudioDeviceKind.Playback, cancellationToken);
             }
 
             _devices.Refresh();

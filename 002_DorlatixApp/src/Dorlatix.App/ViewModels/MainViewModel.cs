@@ -29,6 +29,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         IAudioDeviceInstaller installer,
         ITelemetry telemetry,
         IClipboard clipboard,
+        IUiThread ui,
         TimeProvider time,
         Func<string>? pcRegion = null)
     {
@@ -52,7 +53,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Recordings = recordings;
         Update = update;
         _telemetry = telemetry;
-        Setup = new AudioDeviceSetupViewModel(devices, installer, telemetry);
+        Setup = new AudioDeviceSetupViewModel(devices, installer, telemetry, ui);
         Banners = new PlanBannerViewModel(call, time);
         _pcRegion = pcRegion ?? (() => PixPaywall.PcRegion);
         Paywall = new PaywallViewModel(account, languages, time, telemetry, _pcRegion);
@@ -264,7 +265,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private void WatchPanels()
     {
-        Call.PricingRequested += (_, _) => OpenPlans(PaywallTrigger.Limit);
+        Call.PricingRequested += (_, _) => OpenPlans(PaywallTrigger.OutOfMinutes);
         Paywall.Closed += (_, _) => ShowingPricing = false;
         Paywall.PropertyChanged += (_, e) =>
         {
@@ -386,10 +387,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    [RelayCommand] private void ShowPlans() => OpenPlans(PaywallTrigger.Voluntary);
+    [RelayCommand] private void ShowPlans() => OpenPlans(PaywallTrigger.Upgrade);
     [RelayCommand] private void ShowPlansFromBanner() => OpenPlans(Banners.FreeMinutesTrigger);
     [RelayCommand] private void ShowPlansFromMinutes() => OpenPlans(
-        Call.MinutesExhausted ? PaywallTrigger.Limit : PaywallTrigger.Voluntary);
+        Call.MinutesExhausted ? PaywallTrigger.OutOfMinutes : PaywallTrigger.Upgrade);
 
     private void OpenLink(string token)
     {
@@ -461,6 +462,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public bool ShowPricingTopUp => Account.CanTopUp;
 
+    /// <summary>Whether the top-up is also offered with Pix: an account that can top up, in Brazil.</summary>
+    public bool ShowPixTopUp => PixTopUpCents is not null;
+
     /// <summary>Brazil's own price for the same minutes, the Pix button's price.</summary>
     public string PixTopUpTitle => PixTopUpCents is { } cents
         ? L10n.Format("Add 60 minutes with Pix — %@", PriceFormat.Format(cents, "BRL"))
@@ -488,7 +492,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             return Account.BuyAsync("topup");
         }
-        OpenPlans(PaywallTrigger.Limit);
+        OpenPlans(PaywallTrigger.OutOfMinutes);
         return Task.CompletedTask;
     }
 

@@ -2,8 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Microsoft.Windows.ApplicationModel.Resources;
-using Microsoft.Windows.Globalization;
 using Dorlatix.App.Services;
 using Dorlatix.Core;
 using Dorlatix.Core.Audio;
@@ -26,7 +24,7 @@ public sealed partial class CaptionLine : ObservableObject
 
     public Direction Direction { get; }
 
-    public string Speaker => Direction is Direction.CallerToUser ? "Them".Get() : "You".Get();
+    public string Speaker => Direction is Direction.Incoming ? "Them".Get() : "You".Get();
 
     public DateTimeOffset Updated { get; set; }
 }
@@ -76,7 +74,7 @@ public sealed class CaptionFeed : ObservableObject
                 Lines.RemoveAt(0);
         }
 
-        if (kind is TranscriptKind.Recognized)
+        if (kind is TranscriptKind.Heard)
             open.Heard += text;
         else
             open.Said += text;
@@ -159,7 +157,7 @@ public sealed partial class DevicesViewModel : ObservableObject
         _refreshing = true;
         try
         {
-            Fill(Microphones, devices, AudioDeviceKind.Capture);
+            Fill(Microphones, devices, AudioDeviceKind.Recording);
             Fill(Speakers, devices, AudioDeviceKind.Playback);
         }
         finally { _refreshing = false; }
@@ -213,11 +211,11 @@ public sealed partial class DevicesViewModel : ObservableObject
 
     void UpdateVirtualStatus(IReadOnlyList<AudioDevice> devices)
     {
-        UsesDriver = FindVirtual(devices, AudioDeviceKind.Capture, "Dorlatix Microphone") is not null
+        UsesDriver = FindVirtual(devices, AudioDeviceKind.Recording, "Dorlatix Microphone") is not null
                      && FindVirtual(devices, AudioDeviceKind.Playback, "Dorlatix Speaker") is not null;
 
         var microphone = FindVirtual(devices, AudioDeviceKind.Playback, "CABLE Input");
-        var speaker = FindVirtual(devices, AudioDeviceKind.Capture, "Hi-Fi Cable Output");
+        var speaker = FindVirtual(devices, AudioDeviceKind.Recording, "Hi-Fi Cable Output");
         VirtualMicrophonePresent = microphone is not null;
         VirtualSpeakerPresent = speaker is not null;
         VirtualDevicesPresent = UsesDriver || (microphone is not null && speaker is not null);

@@ -121,9 +121,7 @@ public sealed class PlanBannerViewModel : ObservableObject, IDisposable
         ? L10n.Get("Try 7 days free")
         : L10n.Get("Upgrade");
 
-    public PaywallTrigger FreeMinutesTrigger => OffersSubscriptionTrial
-        ? PaywallTrigger.Subscription
-        : PaywallTrigger.Plan;
+    public PaywallTrigger FreeMinutesTrigger => PaywallTrigger.FreeBanner;
 
     public bool ShowSubscriptionTrial => Banner is PlanBanner.SubscriptionTrial;
 

@@ -80,7 +80,7 @@ public sealed partial class UpdateViewModel : ObservableObject
         UpdateStage.Verifying => L10n.Get("Checking the file's signature."),
         UpdateStage.Installing => L10n.Get("Windows may ask for permission to install."),
         UpdateStage.Relaunching => L10n.Get("Dorlatix will reopen in a moment."),
-        UpdateStage.Failed => State.Error ?? string.Empty,
+        UpdateStage.Failed => State.Message ?? string.Empty,
         _ => string.Empty,
     };
 
@@ -120,7 +120,7 @@ public sealed partial class UpdateViewModel : ObservableObject
     private Task CheckAsync()
     {
         PanelOpen = true;
-        return _updater.IsBusy ? Task.CompletedTask : _updater.CheckAsync(manual: true);
+        return _updater.IsBusy ? Task.CompletedTask : _updater.CheckAsync(userInitiated: true);
     }
 
     [RelayCommand]

@@ -19,7 +19,7 @@ internal static class PlayRecordCommands
         Log.Verbose = options.Verbose;
 
         WavAudio wav = WavFile.Read(options.File);
-        AudioDevice device = AudioDevices.Find(options.Device, AudioDeviceKind.Render);
+        AudioDevice device = AudioDevices.Find(options.Device, AudioDeviceKind.Playback);
         using WasapiRenderEndpoint render = new(device);
 
         // Resample the whole (short) file up front, then stream it in render packets.
@@ -61,9 +61,9 @@ internal static class PlayRecordCommands
         ArgumentNullException.ThrowIfNull(output);
         Log.Verbose = options.Verbose;
 
-        AudioDevice device = AudioDevices.Find(options.Device, AudioDeviceKind.Capture);
+        AudioDevice device = AudioDevices.Find(options.Device, AudioDeviceKind.Recording);
         AudioDevice? echoReference = options.EchoReference is { } reference
-            ? AudioDevices.Find(reference, AudioDeviceKind.Render)
+            ? AudioDevices.Find(reference, AudioDeviceKind.Playback)
             : null;
         using WasapiCaptureEndpoint capture = new(device, new WasapiCaptureOptions(EchoReference: echoReference));
         // A few seconds of headroom, so a dawdling drainer never drops the captured tail.

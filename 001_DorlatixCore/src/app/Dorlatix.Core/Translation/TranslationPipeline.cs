@@ -97,14 +97,14 @@ internal sealed class TranslationPipeline : IAsyncDisposable
 
         double outRate = config.Output.SampleRate;
         _translationBuffer = new JitterBuffer(capacity: (int)(outRate * 120),
-            startThreshold: (int)(outRate * 0.12),
-            minimumDepth: (int)(outRate * 6),
-            startOffset: (int)(outRate * PlaybackCushion.TotalSeconds),
-            underrunRearmLevel: (int)(outRate * 2));
+            prefill: (int)(outRate * 0.12),
+            maxDepth: (int)(outRate * 6),
+            hold: (int)(outRate * PlaybackCushion.TotalSeconds),
+            resumeWithin: (int)(outRate * 2));
         // The reference: the capture, mixed in at its own level, with no engine in it.
         _voiceOverBuffer = new JitterBuffer(capacity: (int)(outRate * 10),
-            startThreshold: (int)(outRate * 0.04), minimumDepth: (int)(outRate * 0.3),
-            startOffset: 0, underrunRearmLevel: 0);
+            prefill: (int)(outRate * 0.04), maxDepth: (int)(outRate * 0.3),
+            hold: 0, resumeWithin: 0);
         _passthroughBuffer = new FloatRingBuffer((int)(outRate * 4));
         _ducker = config.VoiceOverGainDb is { } gain
             ? new Ducker(gain, config.VoiceOverDuckDb, outRate) : null;
@@ -139,6 +139,10 @@ internal sealed class TranslationPipeline : IAsyncDisposable
         _translationBuffer.DroppedFrames,
         _voiceOverBuffer.DroppedFrames,
         _passthroughBuffer.DroppedFrames);
+
+    /// <summary>The capture and render streams this direction runs on.</summary>
+    public IEnumerable<StreamStatus> Streams =>
+        [StreamStatus.Of(Label + " capture", _config.Input), StreamStatus.Of(Label + " render", _config.Output)];
 
     /// <summary>Frames waiting in the translation jitter buffer. Test seam.</summary>
     internal int TranslationBuffered => _translationBuffer.Available;
@@ -202,7 +206,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
         Log.Info($"[{Label}] resuming translation");
         replacement.Start();
 
-        RetireAsync(retired);
+        _ = RetireAsync(retired);
     }
 
     // ------------------------------------------------------------------
@@ -286,7 +290,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
                     var slice = buffer.Slice(offset, Math.Min(MixScratchFrames, buffer.Length - offset));
                     var refSlice = _mixScratch.AsSpan(0, slice.Length);
                     _voiceOverBuffer.Read(refSlice);
-                    _ducker.Mix(refSlice, slice, inputIsSpeech: fromTranslation > 0);
+                    _ducker.Mix(refSlice, slice, translationActive: fromTranslation > 0);
                 }
             }
         }
@@ -358,8 +362,8 @@ internal sealed class TranslationPipeline : IAsyncDisposable
         _inputResampler = new SincResampler(inRate, 24_000d);
         _voiceOverResampler = new SincResampler(inRate, _config.Output.SampleRate);
         _normalizer = _config.NormalizeInput
-            ? new InputNormalizer(targetDb: -20f, maxGainDb: 18f, idleBelowDb: SpeechThresholdDb - 20f,
-                lockAfterSeconds: 0.02, response: _config.NormalizerResponse)
+            ? new InputNormalizer(targetDbfs: -20f, maxGainDb: 18f, noiseFloorDbfs: SpeechThresholdDb - 20f,
+                blockSeconds: 0.02, response: _config.NormalizerResponse)
             : null;
         _gate = _config.SilenceGate ? new SilenceGate(_time, SentSpeechDb, holdSeconds: 30) : null;
 

@@ -156,7 +156,7 @@ public sealed partial class ReferralViewModel : ObservableObject, IDisposable
     private void ShareFromBanner() => Open(ReferralShareSource.Banner);
 
     [RelayCommand]
-    private void ShareAgain() => Open(ReferralShareSource.ShareAgain);
+    private void ShareAgain() => Open(ReferralShareSource.RewardBanner);
 
     [RelayCommand]
     private void ShareAfterCall() => Open(ReferralShareSource.AfterCall);
@@ -428,8 +428,8 @@ public sealed partial class ReferralViewModel : ObservableObject, IDisposable
     /// <summary>The account's code, as its own field.</summary>
     public string Code => _call.Account?.ReferralCode ?? string.Empty;
 
-    public string CopyLinkLabel => Copied == ReferralShareMethod.Link ? L10n.Get("Link copied") : L10n.Get("Copy link");
-    public string CopyCodeLabel => Copied == ReferralShareMethod.Code ? L10n.Get("Copied") : L10n.Get("Copy code");
+    public string CopyLinkLabel => Copied == ReferralShareMethod.CopyLink ? L10n.Get("Link copied") : L10n.Get("Copy link");
+    public string CopyCodeLabel => Copied == ReferralShareMethod.CopyCode ? L10n.Get("Copied") : L10n.Get("Copy code");
 
     public bool ShowTallyEmpty => Tally.IsEmpty;
     public bool ShowTally => !Tally.IsEmpty;
@@ -439,10 +439,10 @@ public sealed partial class ReferralViewModel : ObservableObject, IDisposable
     private ReferralTally Tally => ReferralTally.For(_call.Account);
 
     [RelayCommand]
-    private void CopyLink() => Copy(ReferralShareMethod.Link);
+    private void CopyLink() => Copy(ReferralShareMethod.CopyLink);
 
     [RelayCommand]
-    private void CopyCode() => Copy(ReferralShareMethod.Code);
+    private void CopyCode() => Copy(ReferralShareMethod.CopyCode);
 
     private void Copy(ReferralShareMethod method)
     {

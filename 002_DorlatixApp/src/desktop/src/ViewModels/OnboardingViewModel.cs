@@ -234,7 +234,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
 
         switch (e)
         {
-            case TranslatorEvent.StateChanged st when st.State == TranslatorState.Error:
+            case TranslatorEvent.StateChanged st when st.State == TranslatorState.Failed:
                 // A start that is still settling already owns what happens next.
                 if (!ReferenceEquals(run, _startingRun))
                 {
@@ -242,7 +242,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
 
                     // One failure, one message: the classifier turns the raw error into text for the user.
                     FailureReason reason = Failure.FromMessage(st.Message);
-                    State = TranslatorState.Error;
+                    State = TranslatorState.Failed;
                     Message = Failure.CallText(reason);
 
                     _endedBy = "error";
@@ -260,10 +260,10 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
                 StopSilenceClock();
                 break;
 
-            case TranslatorEvent.StateChanged st when st.State == TranslatorState.Off:
+            case TranslatorEvent.StateChanged st when st.State == TranslatorState.Idle:
                 StopSilenceClock();
                 if (ReferenceEquals(run, _run)) { _run = null; _released = ReleaseRunAsync(run, _released); }
-                State = TranslatorState.Off;
+                State = TranslatorState.Idle;
                 EndRunTelemetry(run);
                 break;
 
@@ -326,7 +326,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
     [ObservableProperty] public partial string? Message { get; private set; }
     [ObservableProperty] public partial bool EchoCancellationActive { get; private set; }
 
-    public bool IsRunning => State is not (TranslatorState.Off or TranslatorState.Error);
+    public bool IsRunning => State is not (TranslatorState.Idle or TranslatorState.Failed);
 
     /// <summary>Open the session — or wait for the one already opening, so the window cannot open two.</summary>
     /// <remarks>First open and the retry both come through here, so a second call arriving moments
@@ -344,7 +344,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
         Message = null;
         PausedForSilence = false;
         _stopRequested = false;
-        State = TranslatorState.Connecting;
+        State = TranslatorState.Starting;
         AppSettings settings = _settings.Current;
 
         TranslatorConfig config = BuildConfig(credential!, settings);
@@ -362,7 +362,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
 
         if (_closed || _stopRequested)
         {
-            State = TranslatorState.Off;
+            State = TranslatorState.Idle;
             await run.DisposeAsync();
             return;
         }
@@ -442,7 +442,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
         // What was opening shut, not whatever happens to be current by now.
         if (run is not null && ReferenceEquals(_run, run)) { _run = null; _released = ReleaseRunAsync(run, _released); }
 
-        State = TranslatorState.Off;
+        State = TranslatorState.Idle;
         if (_stopRequested) { Message = null; return; }
 
         if (attempt == 1 && _wanted && !_closed)
@@ -480,10 +480,10 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
             return;
         }
         _run = null;
-        if (State != TranslatorState.Error) State = TranslatorState.Stopping;
+        if (State != TranslatorState.Failed) State = TranslatorState.Stopping;
         _released = ReleaseRunAsync(run, _released);
         await _released;
-        if (_run is null && State != TranslatorState.Error) State = TranslatorState.Off;
+        if (_run is null && State != TranslatorState.Failed) State = TranslatorState.Idle;
         EndRunTelemetry(run);
     }
 
@@ -625,9 +625,9 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
 
     public string StateLabel => IsPreparing ? L10n.Get("Starting") : State switch
     {
-        TranslatorState.Off => L10n.Get("Off"),
-        TranslatorState.Connecting => L10n.Get("Starting"),
-        TranslatorState.Hanna => L10n.Get("Connecting"),
+        TranslatorState.Idle => L10n.Get("Off"),
+        TranslatorState.Starting => L10n.Get("Starting"),
+        TranslatorState.Connecting => L10n.Get("Connecting"),
         TranslatorState.Live => L10n.Get("Live"),
         TranslatorState.Reconnecting => L10n.Get("Reconnecting"),
         TranslatorState.OutOfMinutes => L10n.Get("Out of minutes"),
@@ -637,8 +637,8 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
 
     public StateTone StateTone => IsPreparing ? StateTone.Busy : State switch
     {
-        TranslatorState.Off or TranslatorState.Stopping => StateTone.Off,
-        TranslatorState.Connecting or TranslatorState.Hanna or TranslatorState.Reconnecting => StateTone.Busy,
+        TranslatorState.Idle or TranslatorState.Stopping => StateTone.Off,
+        TranslatorState.Starting or TranslatorState.Connecting or TranslatorState.Reconnecting => StateTone.Busy,
         TranslatorState.Live => StateTone.Live,
         TranslatorState.OutOfMinutes => StateTone.OutOfMinutes,
         _ => StateTone.Failed,
@@ -663,7 +663,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
 
     public NoticeTone NoticeTone => NoticeText.Length == 0 ? NoticeTone.None
         : MicrophoneAccess is MicrophoneAccess.Denied or MicrophoneAccess.NoMicrophone || Message is not null
-            ? NoticeTone.Warning : NoticeTone.Info;
+            ? NoticeTone.Critical : NoticeTone.Caution;
 
     public bool ShowOpenPrivacy => MicrophoneAccess == MicrophoneAccess.Denied;
 

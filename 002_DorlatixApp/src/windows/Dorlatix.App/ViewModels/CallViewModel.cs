@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.UI.Xaml;
 using Dorlatix.App.Services;
 using Dorlatix.Core;
 using Dorlatix.Core.Api;
@@ -188,7 +187,7 @@ public sealed partial class CallViewModel : ObservableObject
 
     public CaptionFeed Captions { get; }
 
-    public bool IsRunning => State is not (TranslatorState.Off or TranslatorState.Failed);
+    public bool IsRunning => State is not (TranslatorState.Idle or TranslatorState.Failed);
     public bool HasError => ErrorText is not null;
 
     [RelayCommand(CanExecute = nameof(CanToggle))]
@@ -202,6 +201,68 @@ public sealed partial class CallViewModel : ObservableObject
     private void ClearCaptions() => Captions.Clear();
 
     public Task StartAsync() => StartAsync(keepingCall: false);
+
+    /// Builds a translator from the settings and the chosen credential and
+    /// starts it. An account with nothing left to translate on opens the
+    /// plans instead, unless the call is being kept - a restart under a call
+    /// that is still up - which goes on in passthrough.
+    public async Task StartAsync(bool keepingCall)
+    {
+        if (IsRunning || _startingTranslator is not null)
+        {
+            return;
+        }
+        if (CredentialDecision.Credential is not { } credential)
+        {
+            ErrorText = CredentialDecision.Refusal;
+            return;
+        }
+        var passthrough = credential is TranslationCredential.DorlatixToken && Account?.ShouldStartPassthrough == true;
+        if (passthrough && !keepingCall)
+        {
+            PricingRequested?.Invoke(this, EventArgs.Empty);
+            return;
+        }
+
+        ErrorText = null;
+        State = TranslatorState.Starting;
+        Translator translator;
+        try
+        {
+            // Resolving the devices talks to Windows audio: off the UI thread.
+            var config = BuildConfig(credential, _settings.Current);
+            translator = await Task.Run(() => _createTranslator(config));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Log.Error("call could not start: " + ex.Message);
+            State = TranslatorState.Idle;
+            Fail(Failure.Classify(ex));
+            return;
+        }
+
+        _translator = translator;
+        _startingTranslator = translator;
+        RunningToken = (credential as TranslationCredential.DorlatixToken)?.Jwt;
+        translator.EventRaised += OnTranslatorEvent;
+        BeginSession();
+        try
+        {
+            await translator.StartAsync(passthrough);
+            NoteEchoRisk(translator);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Log.Error("call failed to start: " + ex.Message);
+            _sessionEndedBy = "error";
+            Fail(Failure.Classify(ex));
+            await StopAsync();
+        }
+        finally
+        {
+            _startingTranslator = null;
+        }
+    }
 
     public Task StopAsync()
     {
@@ -244,7 +305,7 @@ public sealed partial class CallViewModel : ObservableObject
             {
                 _translator = null;
                 RunningToken = null;
-                State = TranslatorState.Off;
+                State = TranslatorState.Idle;
                 EndSession(translator.Speech);
             }
         }
@@ -453,8 +514,8 @@ public sealed partial class CallViewModel : ObservableObject
         }
 
         _translator?.SetVoiceOverLevels(
-            voiceOver: s.VoiceOverLevel,
-            duck: s.Ducking ? s.DuckLevel : null);
+            idleDb: s.VoiceOverLevel,
+            duckDb: s.Ducking ? s.DuckLevel : null);
     }
 
     /// Swift: CallController.resumeTranslation - the passthrough card's button.
@@ -537,7 +598,7 @@ public sealed partial class CallViewModel : ObservableObject
         Speaker = s.Speaker,
         VoiceOverSettings = s.VoiceOver
             ? new TranslatorConfig.VoiceOver(s.VoiceOverLevel, s.Ducking ? s.DuckLevel : null,
-                OutOfMy: s.VoiceOverFor != "outgoing", OutOfTheirs: s.VoiceOverFor != "incoming")
+                Incoming: s.VoiceOverFor != "outgoing", Outgoing: s.VoiceOverFor != "incoming")
             : null,
         EchoCancellation = s.EchoCancellation,
         NoiseReduction = s.RoomMicrophone ? "far_field" : "near_field",
@@ -555,7 +616,7 @@ public sealed partial class CallViewModel : ObservableObject
 
     public string StateLabel => State switch
     {
-        TranslatorState.Off => L10n.Get("Off"),
+        TranslatorState.Idle => L10n.Get("Off"),
         TranslatorState.Starting => L10n.Get("Starting"),
         TranslatorState.Connecting => L10n.Get("Connecting"),
         TranslatorState.Live => L10n.Get("Live"),
@@ -572,7 +633,7 @@ public sealed partial class CallViewModel : ObservableObject
     {
         TranslatorState.Passthrough when OutOfMinutes => StateTone.OutOfMinutes,
         TranslatorState.Passthrough => StateTone.Direct,
-        TranslatorState.Off or TranslatorState.Stopping => StateTone.Off,
+        TranslatorState.Idle or TranslatorState.Stopping => StateTone.Off,
         TranslatorState.Starting or TranslatorState.Connecting or TranslatorState.Reconnecting => StateTone.Busy,
         TranslatorState.Live => StateTone.Live,
         _ => StateTone.Failed,
@@ -716,7 +777,7 @@ public sealed partial class CallViewModel : ObservableObject
     /// Swift: forgetLostDevices.
     private void ForgetLostDevices(TranslatorState state)
     {
-        if ((_lost.Count > 0 && state is TranslatorState.Off or TranslatorState.Live or TranslatorState.Failed))
+        if ((_lost.Count > 0 && state is TranslatorState.Idle or TranslatorState.Live or TranslatorState.Failed))
         {
             _lost.Clear();
             OnPropertyChanged(nameof(StatusText));
@@ -763,7 +824,7 @@ public sealed partial class CallViewModel : ObservableObject
 
     private void ForgetCallHints(TranslatorState state)
     {
-        if (state is TranslatorState.Off or TranslatorState.Failed)
+        if (state is TranslatorState.Idle or TranslatorState.Failed)
         {
             if (_unused.Microphone || _unused.Speaker || _echoRisk)
             {

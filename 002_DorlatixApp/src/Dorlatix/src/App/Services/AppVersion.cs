@@ -1,5 +1,4 @@
 using System.Reflection;
-using Microsoft.UI.Xaml;
 
 namespace Dorlatix.App.Services;
 

@@ -147,7 +147,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
             {
                 return false;
             }
-            SignedIn?.Invoke(this, new SignedInEventArgs(openAiKeyNeeded: false));
+            SignedIn?.Invoke(this, new SignedInEventArgs(byLink: false));
             return true;
         }
         catch (DorlatixApiException error)
@@ -315,8 +315,8 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
                 Log.Warn($"OpenAI key check: {verdict.Status} {probeDetail}");
                 return Failure.AccountText(verdict.Status switch
                 {
-                    OpenAiKeyStatus.Rejected => FailureReason.OpenAiRejected,
-                    _ => FailureReason.OpenAiUnreachable,
+                    OpenAiKeyStatus.Rejected => FailureReason.KeyRejected,
+                    _ => FailureReason.Offline,
                 });
             }
 
@@ -326,7 +326,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
 
             // A call running on the relay switches to the saved key at once.
             if (!StoreCredentialChoice(null)
-                && _call.State == TranslatorState.LivePassthrough && _call.UsingByok)
+                && _call.State == TranslatorState.Passthrough && _call.UsingByok)
             {
                 _call.RestartAsync();
             }
@@ -706,7 +706,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
 
         if (_call.Credentials.Token == token)
         {
-            SignedIn?.Invoke(this, new SignedInEventArgs(openAiKeyNeeded: true));
+            SignedIn?.Invoke(this, new SignedInEventArgs(byLink: true));
         }
 
         // The purchase may not have reached the account yet: keep asking for a while.
@@ -737,14 +737,14 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (_call.State == TranslatorState.LivePassthrough && _call.RunningToken is not null && _call.UsingByok)
+        if (_call.State == TranslatorState.Passthrough && _call.RunningToken is not null && _call.UsingByok)
         {
             Log.Info("a wire on the relay can translate on the saved key now: restarting with it");
             _call.RestartAsync();
             return;
         }
 
-        if (_call.State == TranslatorState.LivePassthrough && _call.RunningToken is not null && !account.ShouldStartPassthrough)
+        if (_call.State == TranslatorState.Passthrough && _call.RunningToken is not null && !account.ShouldStartPassthrough)
         {
             _call.ResumeTranslation();
         }
@@ -849,7 +849,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
             }
             Log.Info("purchase restored");
             _telemetry.Track("Purchase Restored", null);
-            SignedIn?.Invoke(this, new SignedInEventArgs(openAiKeyNeeded: false));
+            SignedIn?.Invoke(this, new SignedInEventArgs(byLink: false));
             return true;
         }
         catch (DorlatixApiException error)
@@ -955,14 +955,17 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
     {
         null => string.Empty,
         // Not a failure: the plan starts at the verdict, and the next refresh sees it.
-        PlanStartOutcome.NeedsApproval => L10n.Get("Your bank needs to approve this payment. Finish in your browser; your trial goes on until then."),
+        PlanStartOutcome.NeedsBankApproval => L10n.Get("Your bank needs to approve this payment. Finish in your browser; your trial goes on until then."),
         PlanStartOutcome.PaymentFailed => L10n.Get("The payment didn’t go through, so your trial goes on. Check your card in Manage billing."),
         _ => L10n.Get("Couldn’t start your plan. Try again in a moment."),
     };
 
     /// <inheritdoc cref="PlanStartStatus.FailureIsCritical"/>
     public bool PlanStartMessageIsCritical
-        => PlanStartFailure is not (null or PlanStartOutcome.NeedsApproval);
+        => PlanStartFailure is not (null or PlanStartOutcome.NeedsBankApproval);
+
+    /// <summary>Whether a plan start left a message to show.</summary>
+    public bool ShowPlanStartMessage => PlanStartFailure is not null;
 
     /// <summary>Whether a payment awaiting approval is being watched for.</summary>
     internal bool WatchingForPlanStart => _planStartWatch is not null;

@@ -48,21 +48,6 @@ public enum MicrophoneAccess
     NoMicrophone = 3,
 }
 
-/// <summary>Where an update stands.</summary>
-public enum UpdateStage
-{
-    Idle = 0,
-    Checking = 1,
-    UpToDate = 2,
-    Available = 3,
-    Downloading = 4,
-    Verifying = 5,
-    Ready = 6,
-    Installing = 7,
-    Relaunching = 8,
-    Failed = 9,
-}
-
 /// <summary>Secrets kept for the signed-in person.</summary>
 public interface ISecretStore
 {

@@ -55,7 +55,7 @@ public sealed class WindowsShell : IShell
     {
         try
         {
-            var microphone = AudioDevices.SystemDefault(AudioDeviceKind.Capture);
+            var microphone = AudioDevices.SystemDefault(AudioDeviceKind.Recording);
             if (microphone is null)
             {
                 return MicrophoneAccess.NoMicrophone;

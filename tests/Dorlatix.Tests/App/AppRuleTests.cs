@@ -1,0 +1,123 @@
+using Dorlatix.App.Services;
+using Dorlatix.App.ViewModels;
+using Microsoft.Extensions.Time.Testing;
+
+namespace Dorlatix.Tests.App;
+
+[Collection("Audio devices")]
+public sealed class AppRuleTests(ServiceFixture service) : IClassFixture<ServiceFixture>
+{
+    [Fact]
+    public void Settings_round_trip_and_an_older_file_is_brought_within_what_is_offered()
+    {
+        var folder = Directory.CreateTempSubdirectory("dorlatix-settings-").FullName;
+        try
+        {
+            var path = Path.Combine(folder, "settings.json");
+            File.WriteAllText(path, """{ "myLanguage": "tlh", "theirLanguage": "ja", "voiceOverFor": "left", "voiceOverLevel": -50, "captions": true, "retired": 1 }""");
+            var store = new SettingsStore(path);
+            Assert.Equal(("en", "ja", "both", -24.0, true), (store.Current.MyLanguage, store.Current.TheirLanguage,
+                store.Current.VoiceOverFor, store.Current.VoiceOverLevel, store.Current.Captions));
+            Assert.Equal("System default", store.Current.Microphone);
+
+            var id = store.EnsureInstallId(out var created);
+            Assert.True(created);
+            store.Update(s => s with { MainWindow = new WindowBounds(10, 20, 800, 600), ReferralAfterCallShownAt = DateTimeOffset.UnixEpoch });
+            var reread = new SettingsStore(path);
+            Assert.Equal(store.Current, reread.Current);
+            Assert.Equal(id, reread.EnsureInstallId(out created));
+            Assert.False(created);
+
+            File.WriteAllText(path, "{ not json");
+            Assert.Null(new SettingsStore(path).Current.InstallId);
+            Assert.True(File.Exists(path + ".bad"));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void L10n_fills_placeholders_in_order_or_by_position_and_falls_back_to_the_english_key()
+    {
+        Assert.Equal("Recordings (3) · 4.2 MB · 100%", L10n.Format("Recordings (%lld) · %.1f MB · 100%%", 3L, 4.21));
+        Assert.Equal("Your calls in French and German", L10n.Format("Your calls in %1$@ and %2$@", "French", "German"));
+        Assert.Equal("CALL", L10n.Upper("call"));
+        Assert.Equal("Pick **CABLE Output**", L10n.ForCallApp("Pick **Dorlatix Microphone**", usesDriver: false));
+        Assert.Equal("Dec 31, 2026", L10n.MediumDate(new DateTimeOffset(2026, 12, 31, 12, 0, 0, TimeSpan.Zero)));
+
+        L10n.Language = "es";
+        L10n.Lookup = key => key == "Your calls in %1$@ and %2$@" ? "Tus llamadas en %2$@ y %1$@" : null;
+        try
+        {
+            Assert.Equal("Tus llamadas en alemán y francés", L10n.Format("Your calls in %1$@ and %2$@", L10n.InSentence("Francés"), L10n.InSentence("Alemán")));
+            Assert.Equal("Stop", "Stop".Get());
+        }
+        finally
+        {
+            L10n.Language = "en";
+            L10n.Lookup = null;
+        }
+    }
+
+    [Fact]
+    public async Task Checkout_reuses_its_page_for_fourteen_minutes_and_falls_back_to_pricing_when_unreachable()
+    {
+        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        await using var app = new AppHarness(service, time);
+        await app.Account.StartTrialAsync();
+        app.Main.SetVisible(true);
+        app.Main.ShowPlansCommand.Execute(null);
+
+        await app.Main.Paywall.CheckoutCommand.ExecuteAsync(null);
+        await app.Main.Paywall.ReopenCheckoutCommand.ExecuteAsync(null);
+        time.Advance(PaywallViewModel.ReopenWindow);
+        await app.Main.Paywall.ReopenCheckoutCommand.ExecuteAsync(null);
+        Assert.Equal(app.Shell.Opened[0], app.Shell.Opened[1]);
+        Assert.NotEqual(app.Shell.Opened[0], app.Shell.Opened[2]);
+
+        await using var offline = new AppHarness(service, origin: "http://127.0.0.1:9");
+        await offline.Account.BuyAsync("topup");
+        Assert.Equal("https://api-dev.service.example/pricing?product=topup", offline.Shell.Opened.Single());
+        Assert.StartsWith("Could not open checkout: Dorlatix can’t reach the internet.", offline.Account.ErrorText);
+    }
+
+    [Fact]
+    public async Task Polling_reads_the_account_on_its_schedule_and_a_rejected_token_signs_out()
+    {
+        var time = new FakeTimeProvider(DateTimeOffset.FromUnixTimeSeconds(1_800_000_000));
+        await using var app = new AppHarness(service, time);
+        await app.Account.StartTrialAsync();
+        var token = app.Call.Credentials.Token!;
+
+        app.Account.StartPolling();
+        await service.SetAccountAsync(token, new { seconds_remaining = 600 });
+        time.Advance(AccountViewModel.RefreshInterval);
+        await AppHarness.Until(() => app.Call.Account!.SecondsRemaining == 600);
+        app.Account.StopPolling();
+
+        // Activating the window reads the account again, at most once in thirty seconds.
+        await service.SetAccountAsync(token, new { seconds_remaining = 1200 });
+        app.Account.RefreshOnActivation();
+        await AppHarness.Until(() => app.Call.Account!.SecondsRemaining == 1200);
+        await service.SetAccountAsync(token, new { seconds_remaining = 1800 });
+        app.Account.RefreshOnActivation();
+        await Task.Delay(300);
+        Assert.Equal(1200, app.Call.Account!.SecondsRemaining);
+        time.Advance(AccountViewModel.ActivationRefreshMinimum);
+        app.Account.RefreshOnActivation();
+        await AppHarness.Until(() => app.Call.Account!.SecondsRemaining == 1800);
+
+        // A subscription trial is read hourly, or an hour before its reminder when that is sooner.
+        var ends = time.GetUtcNow() + TimeSpan.FromDays(1) + TimeSpan.FromMinutes(90);
+        app.Call.Account = app.Call.Account with { SubscriptionStatus = "trialing", SubscriptionTrialEndsAt = ends.ToUnixTimeSeconds() };
+        Assert.Equal(TimeSpan.FromMinutes(30), app.Account.SubscriptionTrialRefreshDelay());
+        app.Call.Account = app.Call.Account with { SubscriptionTrialEndsAt = ends.AddDays(2).ToUnixTimeSeconds() };
+        Assert.Equal(AccountViewModel.SubscriptionTrialRefreshInterval, app.Account.SubscriptionTrialRefreshDelay());
+
+        await using var rejected = new AppHarness(service, token: "no-such-token");
+        await rejected.Account.RefreshAsync();
+        Assert.False(rejected.Account.HasAccount);
+    }
+}
