@@ -37,6 +37,7 @@ internal static class DorlatixDriver
     public static bool Watch(Action<bool> serves)
     {
         var pipe = TryConnect();
+        var servesNow = pipe is not null;
         new Thread(() =>
         {
             while (true)
@@ -61,7 +62,7 @@ internal static class DorlatixDriver
             }
         })
         { IsBackground = true, Name = "stand-in Dorlatix driver watch" }.Start();
-        return pipe is not null;
+        return servesNow;
     }
 
     public static NamedPipeClientStream? TryConnect()

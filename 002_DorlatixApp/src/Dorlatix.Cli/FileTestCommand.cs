@@ -99,7 +99,7 @@ internal sealed class FileTestCommand
         var resampler = new SincResampler(input.SampleRate, WireRate);
         var resampled = new float[resampler.MaxOutput((int)Math.Ceiling(
             input.SampleRate * FileInputEndpoint.FrameDuration.TotalSeconds))];
-        var session = new TranslationSession(credential, options, name: "file->" + _options.Target);
+        var session = new TranslationSession(credential, options, label: "file->" + _options.Target);
         try
         {
             session.EventRaised += OnEvent;

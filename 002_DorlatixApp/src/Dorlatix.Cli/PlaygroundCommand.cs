@@ -65,7 +65,7 @@ internal sealed class PlaygroundCommand(PlaygroundOptions options, TextWriter ou
         {
             playground.EventRaised += OnEvent;
             var billing = credential is TranslationCredential.DorlatixToken ? "relay " + ApiOrigin.Current : "OpenAI (your own key)";
-			_writer.Line($"playground: {playground.Microphone?.Name} --{config.Label(Direction.MicrophoneToSpeaker)}--> {playground.Speaker?.Name} via {billing}");
+			_writer.Line($"playground: {playground.Microphone?.Name} --{config.Label(Direction.Outgoing)}--> {playground.Speaker?.Name} via {billing}");
 
             try
             {
@@ -120,14 +120,14 @@ internal sealed class PlaygroundCommand(PlaygroundOptions options, TextWriter ou
                 {
 					_writer.Line("no minutes left; the playground stops");
                 }
-                else if (change.State == TranslatorState.Stopped && _started)
+                else if (change.State == TranslatorState.Idle && _started)
                 {
                     _ended.TrySetResult(0);
                 }
 
                 break;
             }
-            case TranslatorEvent.Transcript { Kind: TranscriptKind.Source } transcript:
+            case TranslatorEvent.Transcript { Kind: TranscriptKind.Heard } transcript:
 				_writer.Heard(transcript.Text);
                 break;
             case TranslatorEvent.Transcript transcript:

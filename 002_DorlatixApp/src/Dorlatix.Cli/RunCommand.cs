@@ -57,7 +57,7 @@ internal sealed class RunCommand
 
     private async Task<int> RunAsync(TranslationCredential credential, CancellationToken cancellationToken)
     {
-        using var speakerFile = _options.SpeakerFile is { } path ? new FileOutputEndpoint(path) : null;
+        using var speakerFile = _options.SpeakerFile is { } path ? new FileOutputEndpoint(path, TranslationSession.SampleRate) : null;
         using var micFile = _options.MicrophoneFile is { } micPath
             ? new DeferredInputEndpoint(OpenMicFile(micPath))
             : null;
@@ -142,8 +142,8 @@ internal sealed class RunCommand
                 ? new TranslatorConfig.VoiceOver(
                     IdleDb: idleDb,
                     DuckDb: options.DuckDb,
-                    MixOriginal: options.VoiceOverFor != "outgoing",
-                    DuckForTranslation: options.VoiceOverFor != "incoming")
+                    Incoming: options.VoiceOverFor != "outgoing",
+                    Outgoing: options.VoiceOverFor != "incoming")
                 : null,
             EchoCancellation = !options.NoEchoCancellation,
             NoiseReduction = options.NoiseReduction,
@@ -227,13 +227,13 @@ internal sealed class RunCommand
         {
             case TranslatorEvent.StateChanged changed:
                 _writer.Line($"state: {changed.State}" + (changed.Message is not null ? $" ({changed.Message})" : ""));
-                if (changed.State is TranslatorState.Running or TranslatorState.Reconnecting)
+                if (changed.State is TranslatorState.Live or TranslatorState.Reconnecting)
                 {
                     // The spoken file starts once the service is running, and again after a
                     // reconnect.
                     _micFile?.Open();
                 }
-                if (changed.State == TranslatorState.Stopped)
+                if (changed.State == TranslatorState.Failed)
                 {
                     _ended.TrySetResult(Failure);
                 }
@@ -246,7 +246,7 @@ internal sealed class RunCommand
                 }
 
                 var speaker = translator.Config.Label(transcript.Direction);
-                if (transcript.Kind == TranscriptKind.Input)
+                if (transcript.Kind == TranscriptKind.Heard)
                 {
                     _writer.Heard(transcript.Text, speaker);
                 }

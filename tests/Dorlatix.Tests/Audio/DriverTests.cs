@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Dorlatix.AudioDriver;
 using Dorlatix.Core.Audio;
 using Dorlatix.Core.Dsp;
@@ -7,15 +8,28 @@ using Microsoft.Extensions.Time.Testing;
 
 namespace Dorlatix.Tests.Audio;
 
+/// <summary>
+/// Off Windows a pipe is a socket in the temp folder, fixed by the first pipe the process touches.
+/// Before any test runs, the run takes a temp folder of its own, so that its driver stand-ins (and
+/// the driver endpoints the Windows-audio stand-in lists) stay apart from other runs and from a
+/// driver stand-in left serving.
+/// </summary>
+internal static class RunTempFolder
+{
+    [ModuleInitializer]
+    internal static void Use()
+    {
+        var folder = Directory.CreateTempSubdirectory("dorlatix-tests-").FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(folder, recursive: true);
+    }
+}
+
 /// <summary>The driver's pipe is one per machine, so these run apart from every other test.</summary>
 [CollectionDefinition(nameof(DriverTests), DisableParallelization = true)]
 [Collection(nameof(DriverTests))]
 public sealed class DriverTests : IDisposable
 {
-    // Off Windows the pipe is a socket in the temp folder: one of this run's own keeps it apart from
-    // other runs and from a driver stand-in left serving.
-    static DriverTests() => Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("dorlatix-pipes-").FullName);
-
     readonly string _folder = Directory.CreateTempSubdirectory("dorlatix-driver-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);

@@ -17,12 +17,12 @@ public static class CablePair
         var input = name.IndexOf("Input", StringComparison.OrdinalIgnoreCase);
         if (playbackEnd.Kind != AudioDeviceKind.Playback || !playbackEnd.IsVirtual || input < 0)
         {
-            throw new ArgumentException($"{name} is not the playback end of a virtual cable (e.g. \"CABLE Input\")", nameof(playbackEnd));
+            throw new ArgumentException($"{name} is not the playback end of a virtual cable (e.g. \"CABLE Input\")");
         }
 
         var output = name[..input] + "Output" + name[(input + "Input".Length)..];
         return recordingDevices.FirstOrDefault(device => device.Kind == AudioDeviceKind.Recording
                 && string.Equals(device.Name, output, StringComparison.OrdinalIgnoreCase))
-            ?? throw new ArgumentException($"{name} has no active recording end \"{output}\"", nameof(playbackEnd));
+            ?? throw new ArgumentException($"{name} has no active recording end \"{output}\"");
     }
 }
