@@ -160,7 +160,7 @@ public partial class App : Application
             }
         });
 
-        window.AppWindow.Closing += (_, args) =>
+        window.AppWindow.Closing += (sender, args) =>
         {
             if (!ReferenceEquals(_onboarding, window) || _quitting)
             {

@@ -19,7 +19,7 @@ internal static class Palette
         _ => "DorlatixOffBrush"
     });
 
-    public static Brush Speaker(Direction direction) => Resource(direction == Direction.You ? "DorlatixYouBrush" : "DorlatixThemBrush");
+    public static Brush Speaker(Direction direction) => Resource(direction == Direction.Outgoing ? "DorlatixYouBrush" : "DorlatixThemBrush");
 
     public static Brush BannerTint(bool warning) => Resource(warning ? "DorlatixOrangeTintBrush" : "DorlatixPinkTintBrush");
 

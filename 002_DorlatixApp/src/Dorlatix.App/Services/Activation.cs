@@ -10,7 +10,7 @@ public static class Activation
     /// The command line a second launch arrived with — a protocol launch's URI,
     /// or a plain launch's arguments.
     /// </summary>
-    public static string? CommandLine(AppActivationArguments? arguments) => arguments?.Data switch
+    public static string? CommandLine(this AppActivationArguments? arguments) => arguments?.Data switch
     {
         IProtocolActivatedEventArgs protocol => protocol.Uri?.AbsoluteUri,
         // A plain launch carries its arguments here instead.

@@ -7,6 +7,12 @@ namespace Dorlatix.App.Views.Main
 {
     public sealed partial class CallPanel : UserControl
     {
+        public static readonly DependencyProperty IsWideProperty = DependencyProperty.Register(
+            nameof(IsWide),
+            typeof(bool),
+            typeof(CallPanel),
+            new PropertyMetadata(false, OnIsWideChanged));
+
         public CallPanel(MainViewModel viewModel)
         {
             ViewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
