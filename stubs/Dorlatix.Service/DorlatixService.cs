@@ -174,15 +174,13 @@ public static class DorlatixService
         + $"<p>Loopback page {WebUtility.HtmlEncode(id)} of the local Dorlatix service. Nothing is charged.</p>",
         "text/html");
 
-    private sealed record TrialRequest(string? HardwareId, string? InstallId, string? DownloadId);
+    private sealed record TrialRequest(string? HardwareId);
 
     private sealed record RestoreRequest(string? Code);
 
     private sealed record EmailRequest(string? Email);
 
-    private sealed record CheckoutRequest(
-        string? Product, string? CustomerId, string? InstallId, string? DownloadId, bool SubscriptionTrial,
-        string? Currency, string? Payment, string? ReferralCode);
+    private sealed record CheckoutRequest(string? Product, string? CustomerId, bool SubscriptionTrial);
 
     private sealed record ReferralCheckRequest(string? Code, string? InstallId);
 

@@ -95,7 +95,6 @@ public sealed class WasapiRecorder : IDisposable
     private readonly bool _echoReference;
     private readonly float[] _play;
     private readonly PacedStream _stream;
-    private DorlatixDriverStream? _driver;
     private long _position;
 
     internal WasapiRecorder(StandInEndpoint endpoint, bool echoReference, bool lowLatency)
@@ -133,7 +132,7 @@ public sealed class WasapiRecorder : IDisposable
 
     public void Dispose() => _stream.Stop();
 
-    private void Period()
+    private void Period(DorlatixDriverStream? driver)
     {
         var frames = (int)Math.Min(Clock.Frames(_endpoint.Rate) - _position, _endpoint.Rate);
         if (frames <= 0)
@@ -146,7 +145,7 @@ public sealed class WasapiRecorder : IDisposable
         {
             mono[i] = _play[(_position + i) % _play.Length];
         }
-        if (_driver is { } driver)
+        if (driver is not null)
         {
             driver.Capture(mono);
         }
@@ -164,18 +163,9 @@ public sealed class WasapiRecorder : IDisposable
         _position += frames;
     }
 
-    private void Starting()
-    {
-        _position = Clock.Frames(_endpoint.Rate);
-        _driver = DorlatixDriverStream.Open(_endpoint.Id);
-    }
+    private void Starting() => _position = Clock.Frames(_endpoint.Rate);
 
-    private void Stopped(Exception? error)
-    {
-        _driver?.Dispose();
-        _driver = null;
-        RecordingStopped?.Invoke(this, new StoppedEventArgs(error));
-    }
+    private void Stopped(Exception? error) => RecordingStopped?.Invoke(this, new StoppedEventArgs(error));
 }
 
 /// <summary>Render to a playback endpoint, a buffer ahead of the clock, into its WAV file and the recording endpoint it reaches.</summary>
@@ -187,7 +177,6 @@ public sealed class WasapiPlayer : IDisposable
     private readonly Lock _writerLock = new();
     private IWaveProvider? _source;
     private WaveFileWriter? _writer;
-    private DorlatixDriverStream? _driver;
     private long _position;
 
     internal WasapiPlayer(StandInEndpoint endpoint, int latencyMilliseconds, bool lowLatency)
@@ -236,7 +225,7 @@ public sealed class WasapiPlayer : IDisposable
         }
     }
 
-    private void Period()
+    private void Period(DorlatixDriverStream? driver)
     {
         var now = Clock.Frames(_endpoint.Rate);
         _position = Math.Max(_position, now);
@@ -253,7 +242,7 @@ public sealed class WasapiPlayer : IDisposable
             _writer?.Write(bytes);
         }
 
-        if (_endpoint.To is not null || _driver is not null)
+        if (_endpoint.To is not null || driver is not null)
         {
             var samples = MemoryMarshal.Cast<byte, float>(bytes);
             var mono = new float[frames];
@@ -265,21 +254,15 @@ public sealed class WasapiPlayer : IDisposable
             {
                 Bus.Of(to).Mix(_position, mono);
             }
-            _driver?.Render(mono);
+            driver?.Render(mono);
         }
         _position += frames;
     }
 
-    private void Starting()
-    {
-        _position = Clock.Frames(_endpoint.Rate);
-        _driver = DorlatixDriverStream.Open(_endpoint.Id);
-    }
+    private void Starting() => _position = Clock.Frames(_endpoint.Rate);
 
     private void Stopped(Exception? error)
     {
-        _driver?.Dispose();
-        _driver = null;
         using (_writerLock.EnterScope())
         {
             _writer?.Flush();
@@ -351,8 +334,11 @@ internal sealed class Bus
     }
 }
 
-/// <summary>A stream's thread: a period every 10 ms until stopped or until its endpoint is no longer active.</summary>
-internal sealed class PacedStream(string endpointId, Action starting, Action period, Action<Exception?> stopped)
+/// <summary>
+/// A stream's thread: a period every 10 ms until stopped or until its endpoint is no longer active.
+/// On one of the Dorlatix Audio driver's endpoints each period is handed the run's stream to the driver.
+/// </summary>
+internal sealed class PacedStream(string endpointId, Action starting, Action<DorlatixDriverStream?> period, Action<Exception?> stopped)
 {
     public const int PeriodMilliseconds = 10;
     private const int DeviceInvalidated = unchecked((int)0x8889_0004);
@@ -372,8 +358,9 @@ internal sealed class PacedStream(string endpointId, Action starting, Action per
                 throw new AudioDeviceDisconnectedException(DeviceInvalidated);
             }
             starting();
+            var driver = DorlatixDriverStream.Open(endpointId);
             var run = _run = new CancellationTokenSource();
-            new Thread(() => Run(run)) { IsBackground = true, Name = "stand-in audio stream" }.Start();
+            new Thread(() => Run(run, driver)) { IsBackground = true, Name = "stand-in audio stream" }.Start();
         }
     }
 
@@ -386,7 +373,7 @@ internal sealed class PacedStream(string endpointId, Action starting, Action per
         }
     }
 
-    private void Run(CancellationTokenSource run)
+    private void Run(CancellationTokenSource run, DorlatixDriverStream? driver)
     {
         Exception? error = null;
         try
@@ -397,7 +384,7 @@ internal sealed class PacedStream(string endpointId, Action starting, Action per
                 {
                     throw new AudioDeviceDisconnectedException(DeviceInvalidated);
                 }
-                period();
+                period(driver);
                 Thread.Sleep(PeriodMilliseconds);
             }
         }
@@ -412,6 +399,7 @@ internal sealed class PacedStream(string endpointId, Action starting, Action per
                 }
             }
         }
+        driver?.Dispose();
         stopped(error);
     }
 }

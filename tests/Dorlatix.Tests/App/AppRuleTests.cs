@@ -8,18 +8,13 @@ namespace Dorlatix.Tests.App;
 public sealed class AppRuleTests(ServiceFixture service) : IClassFixture<ServiceFixture>
 {
     [Fact]
-    public void Settings_round_trip_and_an_older_file_is_brought_within_what_is_offered()
+    public void Settings_round_trip_an_older_file_takes_todays_defaults_and_an_unreadable_one_is_set_aside()
     {
         var folder = Directory.CreateTempSubdirectory("dorlatix-settings-").FullName;
         try
         {
             var path = Path.Combine(folder, "settings.json");
-            File.WriteAllText(path, """{ "myLanguage": "tlh", "theirLanguage": "ja", "voiceOverFor": "left", "voiceOverLevel": -50, "captions": true, "retired": 1 }""");
             var store = new SettingsStore(path);
-            Assert.Equal(("en", "ja", "both", -24.0, true), (store.Current.MyLanguage, store.Current.TheirLanguage,
-                store.Current.VoiceOverFor, store.Current.VoiceOverLevel, store.Current.Captions));
-            Assert.Equal("System default", store.Current.Microphone);
-
             var id = store.EnsureInstallId(out var created);
             Assert.True(created);
             store.Update(s => s with { MainWindow = new WindowBounds(10, 20, 800, 600), ReferralAfterCallShownAt = DateTimeOffset.UnixEpoch });
@@ -27,6 +22,10 @@ public sealed class AppRuleTests(ServiceFixture service) : IClassFixture<Service
             Assert.Equal(store.Current, reread.Current);
             Assert.Equal(id, reread.EnsureInstallId(out created));
             Assert.False(created);
+
+            File.WriteAllText(path, """{"onboardingCompleted":true}""");
+            var older = new SettingsStore(path).Current;
+            Assert.Equal(AppSettings.Initial(System.Globalization.CultureInfo.CurrentUICulture) with { OnboardingCompleted = true }, older);
 
             File.WriteAllText(path, "{ not json");
             Assert.Null(new SettingsStore(path).Current.InstallId);

@@ -1,4 +1,5 @@
 using Dorlatix.Core.Dsp;
+using Microsoft.Extensions.Time.Testing;
 
 namespace Dorlatix.Tests.Dsp;
 
@@ -96,15 +97,15 @@ public sealed class DspTests : IDisposable
     [Fact]
     public void The_gate_closes_only_after_the_hold_of_silence_and_a_sound_restarts_the_hold()
     {
-        var time = new SteppedTime();
+        var time = new FakeTimeProvider();
         var gate = new SilenceGate(time, -50f, holdSeconds: 30);
 
         Assert.Equal(SilenceGate.Transition.None, gate.Update(-60));
-        time.Advance(20);
+        time.Advance(TimeSpan.FromSeconds(20));
         Assert.Equal(SilenceGate.Transition.None, gate.Update(-40));
-        time.Advance(29);
+        time.Advance(TimeSpan.FromSeconds(29));
         Assert.Equal(SilenceGate.Transition.None, gate.Update(-60));
-        time.Advance(1);
+        time.Advance(TimeSpan.FromSeconds(1));
         Assert.Equal(SilenceGate.Transition.Closed, gate.Update(-60));
         Assert.True(gate.IsClosed);
     }
@@ -112,16 +113,16 @@ public sealed class DspTests : IDisposable
     [Fact]
     public void The_gate_opens_on_the_first_sound_and_totals_the_time_it_held_back()
     {
-        var time = new SteppedTime();
+        var time = new FakeTimeProvider();
         var gate = new SilenceGate(time, -50f, holdSeconds: 10);
         Assert.Equal("", gate.Summary);
         gate.Update(-60);
-        time.Advance(10);
+        time.Advance(TimeSpan.FromSeconds(10));
         gate.Update(-60);
-        time.Advance(12);
+        time.Advance(TimeSpan.FromSeconds(12));
 
         Assert.Equal(SilenceGate.Transition.Opened, gate.Update(-30));
-        time.Advance(5);
+        time.Advance(TimeSpan.FromSeconds(5));
         Assert.Equal("silence gate held back 12.0s of audio (1 closure)", gate.Summary);
     }
 
@@ -267,13 +268,4 @@ public sealed class DspTests : IDisposable
         Assert.Equal((null, TimeSpan.Zero), (listed[1].Languages, listed[1].Duration));
         Assert.Empty(Recordings.List(Path.Combine(_folder, "absent")));
     }
-}
-
-file sealed class SteppedTime : TimeProvider
-{
-    DateTimeOffset _now = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
-
-    public void Advance(double seconds) => _now = _now.AddSeconds(seconds);
-
-    public override DateTimeOffset GetUtcNow() => _now;
 }

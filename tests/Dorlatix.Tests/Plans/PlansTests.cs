@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Dorlatix.Core.Api;
 using Dorlatix.Core.Plans;
+using Microsoft.Extensions.Time.Testing;
 
 namespace Dorlatix.Tests.Plans;
 
@@ -63,7 +64,7 @@ public class PlansTests
     [Fact]
     public void A_free_trial_banner_shows_the_minutes_and_whether_they_are_used_up()
     {
-        var time = new FixedTime(Now);
+        var time = new FakeTimeProvider(Now);
         var trial = Free with { Trial = true, SubscriptionTrialEligible = true };
         Assert.Equal(new PlanBanner.FreeMinutes(2, false, true), PlanBanner.For(trial with { SecondsRemaining = 61 }, time));
         Assert.Equal(new PlanBanner.FreeMinutes(0, true, true), PlanBanner.For(trial, time));
@@ -72,7 +73,7 @@ public class PlansTests
     [Fact]
     public void A_subscription_trial_banner_is_capped_once_the_trial_minutes_run_out()
     {
-        var time = new FixedTime(Now);
+        var time = new FakeTimeProvider(Now);
         Assert.IsType<PlanBanner.SubscriptionTrial>(PlanBanner.For(Trialing(600), time));
         Assert.IsType<PlanBanner.SubscriptionTrialCapped>(PlanBanner.For(Trialing(60), time));
     }
@@ -80,7 +81,7 @@ public class PlansTests
     [Fact]
     public void No_banner_without_an_account_or_outside_any_trial()
     {
-        var time = new FixedTime(Now);
+        var time = new FakeTimeProvider(Now);
         Assert.IsType<PlanBanner.None>(PlanBanner.For(null!, time));
         Assert.IsType<PlanBanner.None>(PlanBanner.For(Free with { Subscription = true }, time));
     }
@@ -88,7 +89,7 @@ public class PlansTests
     [Fact]
     public void Trial_progress_rounds_minutes_up_and_fills_by_the_seconds_left()
     {
-        var progress = new SubscriptionTrialProgress(Trialing(0) with { SubscriptionTrialSecondsRemaining = 61 }, new FixedTime(Now));
+        var progress = new SubscriptionTrialProgress(Trialing(0) with { SubscriptionTrialSecondsRemaining = 61 }, new FakeTimeProvider(Now));
         Assert.Equal(2, progress.MinutesLeft);
         Assert.Equal(30, progress.MinutesGranted);
         Assert.Equal(61 / 1800d, progress.Fraction, 6);
@@ -97,7 +98,7 @@ public class PlansTests
     [Fact]
     public void An_allotment_under_a_minute_still_counts_as_one_minute()
     {
-        var progress = new SubscriptionTrialProgress(Trialing(30) with { SubscriptionTrialSecondsGranted = 0 }, new FixedTime(Now));
+        var progress = new SubscriptionTrialProgress(Trialing(30) with { SubscriptionTrialSecondsGranted = 0 }, new FakeTimeProvider(Now));
         Assert.Equal(1, progress.MinutesGranted);
         Assert.Equal(0.5, progress.Fraction, 6);
     }
@@ -105,7 +106,7 @@ public class PlansTests
     [Fact]
     public void The_last_day_shows_within_a_day_of_the_charge_unless_the_plan_is_cancelled()
     {
-        var time = new FixedTime(Now.AddDays(2).AddHours(1));
+        var time = new FakeTimeProvider(Now.AddDays(2).AddHours(1));
         Assert.True(new SubscriptionTrialProgress(Trialing(600), time).LastDay);
         var cancelled = new SubscriptionTrialProgress(Trialing(600) with { CancelAtPeriodEnd = true }, time);
         Assert.True(cancelled.Cancelled);
@@ -124,7 +125,7 @@ public class PlansTests
 
     [Fact]
     public void Without_a_trial_end_the_charge_is_a_week_away()
-        => Assert.Equal(Now.AddDays(7), SubscriptionTrialDates.For(null, new FixedTime(Now)).Charge);
+        => Assert.Equal(Now.AddDays(7), SubscriptionTrialDates.For(null, new FakeTimeProvider(Now)).Charge);
 
     [Fact]
     public void An_annual_account_continues_yearly_and_prices_from_the_dollar_sticker_until_it_has_its_own()
@@ -185,11 +186,4 @@ public class PlansTests
         Assert.Null(account.Pix!.TopUpCents);
         Assert.Equal("BRL", account.Pix.PlanPrices.Currency);
     }
-}
-
-file sealed class FixedTime(DateTimeOffset now) : TimeProvider
-{
-    public override DateTimeOffset GetUtcNow() => now;
-
-    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
 }

@@ -1,5 +1,6 @@
 using Dorlatix.Core.Api;
 using Dorlatix.Core.Referrals;
+using Microsoft.Extensions.Time.Testing;
 
 namespace Dorlatix.Tests.Referrals;
 
@@ -7,7 +8,7 @@ public class ReferralTests
 {
     static readonly DateTimeOffset Now = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
 
-    static readonly TimeProvider Time = new FixedTime(Now);
+    static readonly TimeProvider Time = new FakeTimeProvider(Now);
 
     static AccountSnapshot WithCode => new("cus_1", false, false, null, 0, "minutes", ReferralCode: "ABCD23");
 
@@ -97,9 +98,4 @@ public class ReferralTests
         Assert.Equal("copy_code", properties["method"]);
         Assert.Equal("after_call", properties["source"]);
     }
-}
-
-file sealed class FixedTime(DateTimeOffset now) : TimeProvider
-{
-    public override DateTimeOffset GetUtcNow() => now;
 }

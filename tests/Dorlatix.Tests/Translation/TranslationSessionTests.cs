@@ -17,7 +17,7 @@ public class TranslationSessionTests(ServiceFixture service) : IClassFixture<Ser
         return socket;
     };
 
-    internal static TranslationSession Session(TranslationCredential credential, WebSocketConnector connect) =>
+    static TranslationSession Session(TranslationCredential credential, WebSocketConnector connect) =>
         new(credential, new TranslationOptions("es"), "test", null, connect, (_, _) => throw new InvalidOperationException("no key check"));
 
     static EventLog<SessionEvent> Events(TranslationSession session)
@@ -27,7 +27,7 @@ public class TranslationSessionTests(ServiceFixture service) : IClassFixture<Ser
         return events;
     }
 
-    internal static byte[] Pcm(float amplitude, double seconds)
+    static byte[] Pcm(float amplitude, double seconds)
     {
         var samples = Enumerable.Range(0, (int)(TranslationSession.SampleRate * seconds))
             .Select(i => amplitude * MathF.Sin(2 * MathF.PI * 440 * i / TranslationSession.SampleRate)).ToArray();

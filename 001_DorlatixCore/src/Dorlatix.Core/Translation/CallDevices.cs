@@ -6,7 +6,7 @@ namespace Dorlatix.Core.Translation;
 /// The devices of a call, resolved once from a <see cref="TranslatorConfig"/>: your microphone and
 /// speaker (none where the config supplies an endpoint in their place), and the virtual devices the
 /// call app is pointed at, which are the Dorlatix Audio driver's when the call goes through it and
-/// the configured stand-in cables otherwise.
+/// the configured virtual cables otherwise.
 /// </summary>
 internal sealed class CallDevices
 {
@@ -163,20 +163,11 @@ internal sealed class CallDevices
     internal static WasapiCaptureOptions? CaptureOptions(TranslatorConfig config, AudioDevice? speaker) =>
         config.EchoCancellation && speaker is not null ? new WasapiCaptureOptions(EchoReference: speaker) : null;
 
-    private static AudioDevice Virtual(IReadOnlyList<AudioDevice> devices, string name, AudioDeviceKind kind)
-    {
-        try
-        {
-            return AudioDevices.FindVirtual(Of(devices, kind), name);
-        }
-        catch (AudioDeviceNotFoundException)
-        {
-            throw new TranslatorSetupException(
-                $"the virtual audio device \"{name}\" was not found: install it, or name another with the virtual device settings");
-        }
-    }
+    private static AudioDevice Virtual(IReadOnlyList<AudioDevice> devices, string name, AudioDeviceKind kind) =>
+        Installed(devices, name, kind) ?? throw new TranslatorSetupException(
+            $"the virtual audio device \"{name}\" was not found: install it, or name another with the virtual device settings");
 
-    /// <summary>One of the driver's endpoints, or null when it is not there.</summary>
+    /// <summary>A virtual endpoint of a kind by its name, or null when it is not there.</summary>
     private static AudioDevice? Installed(IReadOnlyList<AudioDevice> devices, string name, AudioDeviceKind kind)
     {
         try

@@ -47,8 +47,6 @@ public sealed class Playground : IAsyncDisposable
     /// <summary>The real speaker; null where the config supplies an endpoint in its place.</summary>
     public AudioDevice? Speaker { get; }
 
-    public TranslatorState State => _state;
-
     /// <summary>Whether the microphone is captured with the speaker as its echo reference.</summary>
     public bool EchoCancellationActive => Volatile.Read(ref _endpoints)?.EchoCancellationActive ?? false;
 
@@ -103,8 +101,10 @@ public sealed class Playground : IAsyncDisposable
                 return (false, null, null);
             }
             SetState(TranslatorState.Stopping);
-            var (taken, opened) = Take();
-            return (true, taken, opened);
+            var taken = (true, _pipeline, _endpoints);
+            Volatile.Write(ref _pipeline, null);
+            Volatile.Write(ref _endpoints, null);
+            return taken;
         }, cancellationToken).ConfigureAwait(false);
         if (!claimed)
         {
@@ -167,15 +167,6 @@ public sealed class Playground : IAsyncDisposable
             owned.ForEach(disposable => disposable.Dispose());
             throw;
         }
-    }
-
-    /// <summary>Queue-only: hands over the pipeline and its endpoints, which are no longer the playground's.</summary>
-    private (TranslationPipeline? Pipeline, DirectionEndpoints? Endpoints) Take()
-    {
-        var taken = (_pipeline, _endpoints);
-        Volatile.Write(ref _pipeline, null);
-        Volatile.Write(ref _endpoints, null);
-        return taken;
     }
 
     private void Handle(object? sender, PipelineEvent pipelineEvent)

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Dorlatix.Core;
-using Dorlatix.Core.Translation;
 
 namespace Dorlatix.App.Services;
 
@@ -18,14 +18,11 @@ public sealed class SettingsChangedEventArgs(AppSettings old, AppSettings @new) 
 /// <see cref="Update"/>, which writes the file whole and tells <see cref="Changed"/>.
 /// </summary>
 /// <remarks>
-/// A file an older version wrote reads with today's defaults for what it lacks, and a value this
-/// version no longer offers (a language, a voice-over side, a level out of range) is brought back
-/// within what it does. A file that cannot be read at all is set aside, and the settings start afresh.
+/// A file an older version wrote reads with today's defaults for what it lacks. A file that cannot
+/// be read is set aside, and the settings start afresh.
 /// </remarks>
 public sealed class SettingsStore
 {
-    private static readonly string[] VoiceOverSides = ["both", "incoming", "outgoing"];
-
     private readonly string _path;
     private readonly Lock _lock = new();
 
@@ -81,8 +78,16 @@ public sealed class SettingsStore
         }
         try
         {
-            var stored = JsonSerializer.Deserialize(File.ReadAllBytes(_path), SettingsJsonContext.Default.AppSettings);
-            return stored is null ? AppSettings.Initial(CultureInfo.CurrentUICulture) : Migrate(stored);
+            // The generated reader sets every property, so what the file lacks is laid over from the defaults.
+            var settings = JsonSerializer.SerializeToNode(
+                AppSettings.Initial(CultureInfo.CurrentUICulture), SettingsJsonContext.Default.AppSettings)!.AsObject();
+            var stored = JsonNode.Parse(File.ReadAllBytes(_path)) as JsonObject
+                ?? throw new JsonException("the settings are not an object");
+            foreach (var (name, value) in stored)
+            {
+                settings[name] = value?.DeepClone();
+            }
+            return settings.Deserialize(SettingsJsonContext.Default.AppSettings)!;
         }
         catch (Exception error) when (error is JsonException or IOException or UnauthorizedAccessException)
         {
@@ -97,22 +102,5 @@ public sealed class SettingsStore
             }
             return AppSettings.Initial(CultureInfo.CurrentUICulture);
         }
-    }
-
-    /// <summary>Brings what an older version wrote within what this one offers.</summary>
-    private static AppSettings Migrate(AppSettings s)
-    {
-        var defaults = new AppSettings();
-        var languages = TranslationOptions.SupportedOutputLanguages;
-        return s with
-        {
-            MyLanguage = s.MyLanguage is { } my && languages.ContainsKey(my) ? my : defaults.MyLanguage,
-            TheirLanguage = s.TheirLanguage is { } their && languages.ContainsKey(their) ? their : defaults.TheirLanguage,
-            Microphone = string.IsNullOrWhiteSpace(s.Microphone) ? defaults.Microphone : s.Microphone,
-            Speaker = string.IsNullOrWhiteSpace(s.Speaker) ? defaults.Speaker : s.Speaker,
-            VoiceOverFor = VoiceOverSides.Contains(s.VoiceOverFor) ? s.VoiceOverFor : defaults.VoiceOverFor,
-            VoiceOverLevel = Math.Clamp(s.VoiceOverLevel, -24, 0),
-            DuckLevel = Math.Clamp(s.DuckLevel, -40, -6),
-        };
     }
 }

@@ -103,8 +103,8 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
         try {
             var driver = _installer.Driver;
             if (driver is null) {
-                Stage = AudioDeviceSetupStage.Downloading;
                 foreach (var package in Offered) {
+                    Stage = AudioDeviceSetupStage.Downloading;
                     var setup = await _installer.DownloadAsync(package, onProgress.Invoke, cancellationToken);
                     Stage = AudioDeviceSetupStage.Installing;
                     if (await _installer.RunElevatedAsync(setup, package.Arguments, cancellationToken) == SetupOutcome.Cancelled) {

@@ -17,14 +17,11 @@ public sealed class LanguageRelaunch(SettingsStore settings)
     /// <summary>The language the strings would be in if the app opened now.</summary>
     public string Next => AppLanguage.Resolve(_settings.Current.MyLanguage, CultureInfo.CurrentUICulture);
 
-    /// <summary>Whether the strings running now are not those of <see cref="Next"/>.</summary>
-    public bool Needed => AppLanguage.NeedsRelaunch(_settings.Current.MyLanguage, CultureInfo.CurrentUICulture, L10n.Language);
-
     /// <summary>Reopens in the new language when one was chosen; otherwise runs <paramref name="show"/>.</summary>
     public void ReopenOrShow(Action show)
     {
         ArgumentNullException.ThrowIfNull(show);
-        if (!Needed)
+        if (!AppLanguage.NeedsRelaunch(_settings.Current.MyLanguage, CultureInfo.CurrentUICulture, L10n.Language))
         {
             show();
             return;

@@ -1,93 +1,69 @@
 namespace Dorlatix.Core.Audio;
 
 /// <summary>
-/// Plays into the Dorlatix Audio driver's microphone cable: what <see cref="Render"/> fills is
-/// written to the channel at the driver's rate, and the call app records it from "Dorlatix
-/// Microphone". The channel stays the caller's: disposing the endpoint only stops it.
+/// A stream to or from one of the Dorlatix Audio driver's cables, moved at the driver's rate by a
+/// <see cref="DorlatixDriverPacer"/> through <see cref="Step"/>. The channel stays the caller's:
+/// disposing the endpoint only stops it.
 /// </summary>
-public sealed class DorlatixDriverOutputEndpoint : IAudioOutputEndpoint
+public abstract class DorlatixDriverEndpoint : IDisposable
 {
-    private readonly IDorlatixAudioChannel _channel;
     private readonly DorlatixDriverPacer _pacer;
 
-    public DorlatixDriverOutputEndpoint(IDorlatixAudioChannel channel)
+    private protected DorlatixDriverEndpoint(IDorlatixAudioChannel channel)
     {
         ArgumentNullException.ThrowIfNull(channel);
-        _channel = channel;
+        Channel = channel;
         SampleRate = channel.SampleRate;
         _pacer = new DorlatixDriverPacer(Name, channel.SampleRate, Step, error => WasapiSupport.RaiseStopped(this, Stopped, error));
     }
 
-    /// <inheritdoc />
+    /// <summary>Raised when the stream winds down on its own, e.g. when the channel is lost.</summary>
     public event EventHandler<EndpointStoppedEventArgs>? Stopped;
 
-    /// <inheritdoc />
     public string Name => "Dorlatix Audio driver";
 
-    /// <inheritdoc />
     public double SampleRate { get; }
 
+    private protected IDorlatixAudioChannel Channel { get; }
+
+    public void Start() => _pacer.Start();
+
+    public void Stop() => _pacer.Stop();
+
+    public void Dispose() => _pacer.Stop();
+
+    /// <summary>Moves the frames that came due between the cable and the endpoint's callback.</summary>
+    private protected abstract void Step(Span<float> frames);
+}
+
+/// <summary>
+/// Plays into the Dorlatix Audio driver's microphone cable: what <see cref="Render"/> fills is
+/// written to the channel, and the call app records it from "Dorlatix Microphone".
+/// </summary>
+public sealed class DorlatixDriverOutputEndpoint(IDorlatixAudioChannel channel) : DorlatixDriverEndpoint(channel), IAudioOutputEndpoint
+{
     /// <inheritdoc />
     public AudioRenderCallback? Render { get; set; }
 
-    /// <inheritdoc />
-    public void Start() => _pacer.Start();
-
-    /// <inheritdoc />
-    public void Stop() => _pacer.Stop();
-
-    /// <inheritdoc />
-    public void Dispose() => _pacer.Stop();
-
-    private void Step(Span<float> frames)
+    private protected override void Step(Span<float> frames)
     {
         Render?.Invoke(frames);
-        _channel.WriteMicrophone(frames);
+        Channel.WriteMicrophone(frames);
     }
 }
 
 /// <summary>
 /// Captures from the Dorlatix Audio driver's speaker cable: what the call app plays into "Dorlatix
-/// Speaker" is read from the channel at the driver's rate and handed to <see cref="FramesAvailable"/>.
-/// The channel stays the caller's: disposing the endpoint only stops it.
+/// Speaker" is read from the channel and handed to <see cref="FramesAvailable"/>.
 /// </summary>
-public sealed class DorlatixDriverInputEndpoint : IAudioInputEndpoint
+public sealed class DorlatixDriverInputEndpoint(IDorlatixAudioChannel channel) : DorlatixDriverEndpoint(channel), IAudioInputEndpoint
 {
-    private readonly IDorlatixAudioChannel _channel;
-    private readonly DorlatixDriverPacer _pacer;
-
-    public DorlatixDriverInputEndpoint(IDorlatixAudioChannel channel)
-    {
-        ArgumentNullException.ThrowIfNull(channel);
-        _channel = channel;
-        SampleRate = channel.SampleRate;
-        _pacer = new DorlatixDriverPacer(Name, channel.SampleRate, Step, error => WasapiSupport.RaiseStopped(this, Stopped, error));
-    }
-
-    /// <inheritdoc />
-    public event EventHandler<EndpointStoppedEventArgs>? Stopped;
-
-    /// <inheritdoc />
-    public string Name => "Dorlatix Audio driver";
-
-    /// <inheritdoc />
-    public double SampleRate { get; }
-
     /// <inheritdoc />
     public AudioFramesCallback? FramesAvailable { get; set; }
 
-    /// <inheritdoc />
-    public void Start() => _pacer.Start();
-
-    /// <inheritdoc />
-    public void Stop() => _pacer.Stop();
-
-    /// <inheritdoc />
-    public void Dispose() => _pacer.Stop();
-
-    private void Step(Span<float> frames)
+    private protected override void Step(Span<float> frames)
     {
-        _channel.ReadSpeaker(frames);
+        Channel.ReadSpeaker(frames);
         FramesAvailable?.Invoke(frames);
     }
 }
