@@ -1,5 +1,5 @@
-// Stands in for the Dorlatix API service's accounts: trial and restore give unpaid accounts; only the
-// test route sets minutes, plan, licence or a payment method.
+// Stands in for the Dorlatix API service's accounts: trial and restore give unpaid accounts; only a
+// test's own call to Update, in its own process, sets minutes, plan, licence or a payment method.
 using System.Security.Cryptography;
 
 namespace Dorlatix.Service;

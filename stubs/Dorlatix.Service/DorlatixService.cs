@@ -1,5 +1,6 @@
 // Stands in for the Dorlatix API service: sign-in and billing are plain (trial and restore give
-// unpaid accounts, checkout and the billing portal answer with loopback pages).
+// unpaid accounts, checkout and the billing portal answer with loopback pages), with its relay and the
+// app's update feed.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -125,30 +126,8 @@ public static class DorlatixService
             };
         });
 
-        app.MapPost("/_test/accounts/{token}", (string token, TestAccountRequest body, Accounts accounts) =>
-        {
-            if (accounts.ByToken(token) is not { } account)
-            {
-                return SignedOut();
-            }
-
-            accounts.Update(account, changed =>
-            {
-                changed.SecondsRemaining = body.SecondsRemaining ?? changed.SecondsRemaining;
-                changed.Plan = body.Plan ?? changed.Plan;
-                changed.Byok = body.Byok ?? changed.Byok;
-                changed.Subscription = body.Subscription ?? changed.Subscription;
-                changed.Trial = body.Trial ?? changed.Trial;
-                changed.SubscriptionTrialEligible = body.SubscriptionTrialEligible ?? changed.SubscriptionTrialEligible;
-                changed.PaymentMethod = body.PaymentMethod ?? changed.PaymentMethod;
-            });
-            return Results.Ok(accounts.Snapshot(account));
-        });
-
-        app.MapGet("/_test/accounts/{token}/code", (string token, Accounts accounts) =>
-            accounts.ByToken(token) is { } account ? Results.Ok(new { code = account.Code }) : SignedOut());
-
         app.MapRelay();
+        app.MapReleases();
         return app;
     }
 
@@ -183,8 +162,4 @@ public static class DorlatixService
     private sealed record CheckoutRequest(string? Product, string? CustomerId, bool SubscriptionTrial);
 
     private sealed record ReferralCheckRequest(string? Code, string? InstallId);
-
-    private sealed record TestAccountRequest(
-        int? SecondsRemaining, string? Plan, bool? Byok, bool? Subscription, bool? Trial,
-        bool? SubscriptionTrialEligible, bool? PaymentMethod);
 }

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Dorlatix.Core.Api;
 using Dorlatix.Service;
 using Microsoft.AspNetCore.Builder;
@@ -17,11 +16,17 @@ public sealed class ServiceFixture : IAsyncLifetime
 
     public HttpClient Http { get; } = new();
 
+    /// <summary>The stand-in's account store, which the tests change in process.</summary>
+    public Accounts Accounts => _app!.Services.GetRequiredService<Accounts>();
+
+    /// <summary>The releases folder the stand-in's update feed serves.</summary>
+    public string Releases { get; } = Directory.CreateTempSubdirectory("dorlatix-releases-").FullName;
+
     public DorlatixApi Api => new(Http, Origin);
 
     public async Task InitializeAsync()
     {
-        _app = DorlatixService.Create(["--urls", "http://127.0.0.1:0"]);
+        _app = DorlatixService.Create(["--urls", "http://127.0.0.1:0", "--releases", Releases]);
         await _app.StartAsync();
         Origin = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
     }
@@ -30,13 +35,13 @@ public sealed class ServiceFixture : IAsyncLifetime
     public async Task<string> TrialTokenAsync() =>
         (await Api.StartTrialAsync(Guid.NewGuid().ToString("N"), "install-test", null)).Token;
 
-    /// <summary>Sets fields of the token's account through the stand-in's test route.</summary>
-    public async Task SetAccountAsync(string token, object fields) =>
-        (await Http.PostAsJsonAsync($"{Origin}/_test/accounts/{token}", fields)).EnsureSuccessStatusCode();
+    /// <summary>Changes the token's account in the stand-in's account store.</summary>
+    public void SetAccount(string token, Action<Dorlatix.Service.Account> change) => Accounts.Update(Accounts.ByToken(token)!, change);
 
     public async Task DisposeAsync()
     {
         Http.Dispose();
+        Directory.Delete(Releases, recursive: true);
         if (_app is not null)
         {
             await _app.DisposeAsync();

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Dorlatix.Core.Api;
 
 namespace Dorlatix.Tests.Api;
@@ -29,7 +28,7 @@ public class DorlatixApiTests(ServiceFixture service) : IClassFixture<ServiceFix
     public async Task A_restore_by_the_accounts_code_opens_the_same_account()
     {
         var token = await service.TrialTokenAsync();
-        var code = (await service.Http.GetFromJsonAsync<Dictionary<string, string>>($"{service.Origin}/_test/accounts/{token}/code"))!["code"];
+        var code = service.Accounts.ByToken(token)!.Code;
 
         var restored = await service.Api.RestoreAsync(code);
 
@@ -53,7 +52,7 @@ public class DorlatixApiTests(ServiceFixture service) : IClassFixture<ServiceFix
         Assert.True(opened.Url.IsLoopback);
         Assert.True(opened.SubscriptionTrial);
 
-        await service.SetAccountAsync(token, new { subscription_trial_eligible = false });
+        service.SetAccount(token, account => account.SubscriptionTrialEligible = false);
         var refused = await service.Api.CreateCheckoutAsync(
             "subscription_monthly", null, token, "install-1", null, true, "USD", CheckoutPayment.Card, null);
         Assert.False(Assert.IsType<CheckoutResult.SubscriptionTrialUnavailable>(refused).Account.SubscriptionTrialEligible);

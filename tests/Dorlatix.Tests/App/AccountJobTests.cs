@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Dorlatix.App.ViewModels;
 using Dorlatix.Core.Api;
 
@@ -34,7 +33,7 @@ public sealed class AccountJobTests(ServiceFixture service) : IClassFixture<Serv
         Assert.True(await app.Account.StartTrialAsync());
         var trialToken = app.Call.Credentials.Token!;
 
-        var code = (await service.Http.GetFromJsonAsync<Dictionary<string, string>>($"{service.Origin}/_test/accounts/{trialToken}/code"))!["code"];
+        var code = service.Accounts.ByToken(trialToken)!.Code;
         Assert.False(await app.Account.RestoreAsync("ABC"));
         Assert.Equal("That code should be 20 characters. Check the email we sent you.", app.Account.ErrorText);
         Assert.True(await app.Account.RestoreAsync(string.Join('-', code.Chunk(5).Select(part => new string(part)))));
@@ -43,7 +42,7 @@ public sealed class AccountJobTests(ServiceFixture service) : IClassFixture<Serv
         Assert.True(app.Account.RestoreSent);
 
         // A subscription may bring its own key: checked, kept, chosen, then removed.
-        await service.SetAccountAsync(app.Call.Credentials.Token!, new { subscription = true, trial = false, byok = true });
+        service.SetAccount(app.Call.Credentials.Token!, account => { account.Subscription = true; account.Trial = false; account.Byok = true; });
         await app.Account.RefreshAsync();
         Assert.Equal("OpenAI did not accept the key.", await app.Account.SaveOpenAiKeyAsync("sk-test-0000000000000000000000bad"));
         Assert.Null(await app.Account.SaveOpenAiKeyAsync("sk-test-00000000000000000000000000"));

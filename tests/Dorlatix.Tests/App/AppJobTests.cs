@@ -2,9 +2,6 @@ using System.Security.Cryptography;
 using Dorlatix.App.Services;
 using Dorlatix.App.ViewModels;
 using Dorlatix.Core.Dsp;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using NAudio.Wasapi.StandIn;
 
 namespace Dorlatix.Tests.App;
@@ -41,26 +38,14 @@ public sealed class AppJobTests(ServiceFixture service) : IClassFixture<ServiceF
     public async Task An_update_is_found_downloaded_verified_and_handed_to_the_installer()
     {
         var package = RandomNumberGenerator.GetBytes(300_000);
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        await using var feed = builder.Build();
-        feed.MapGet("/latest.json", (HttpContext context) => Results.Json(new
-        {
-            version = "0.2.0",
-            url = $"http://{context.Request.Host}/Dorlatix-0.2.0.msi",
-            sha256 = Convert.ToHexStringLower(SHA256.HashData(package)),
-            notes = "Faster captions.",
-        }));
-        feed.MapGet("/Dorlatix-0.2.0.msi", () => Results.Bytes(package));
-        await feed.StartAsync();
-        await using var app = new AppHarness(service, feed: new Uri(feed.Urls.First() + "/latest.json"));
+        File.WriteAllBytes(Path.Combine(service.Releases, "Dorlatix-0.2.0.msi"), package);
+        await using var app = new AppHarness(service, feed: new Uri(service.Origin + "/releases/windows/latest.json"));
         var update = app.Main.Update;
         var quit = false;
         app.Updater.QuitRequested += (_, _) => quit = true;
 
         await update.CheckCommand.ExecuteAsync(null);
         Assert.Equal("Dorlatix 0.2.0 is ready to download", update.Title);
-        Assert.Equal("Faster captions.", update.Detail);
         await update.UpdateCommand.ExecuteAsync(null);
 
         Assert.Equal(UpdateStage.Relaunching, app.Updater.State.Stage);

@@ -91,16 +91,16 @@ public sealed class AppRuleTests(ServiceFixture service) : IClassFixture<Service
         var token = app.Call.Credentials.Token!;
 
         app.Account.StartPolling();
-        await service.SetAccountAsync(token, new { seconds_remaining = 600 });
+        service.SetAccount(token, account => account.SecondsRemaining = 600);
         time.Advance(AccountViewModel.RefreshInterval);
         await AppHarness.Until(() => app.Call.Account!.SecondsRemaining == 600);
         app.Account.StopPolling();
 
         // Activating the window reads the account again, at most once in thirty seconds.
-        await service.SetAccountAsync(token, new { seconds_remaining = 1200 });
+        service.SetAccount(token, account => account.SecondsRemaining = 1200);
         app.Account.RefreshOnActivation();
         await AppHarness.Until(() => app.Call.Account!.SecondsRemaining == 1200);
-        await service.SetAccountAsync(token, new { seconds_remaining = 1800 });
+        service.SetAccount(token, account => account.SecondsRemaining = 1800);
         app.Account.RefreshOnActivation();
         await Task.Delay(300);
         Assert.Equal(1200, app.Call.Account!.SecondsRemaining);

@@ -51,7 +51,7 @@ public sealed class CallJobTests : IClassFixture<ServiceFixture>, IDisposable
         Assert.True(app.Account.HasAccount);
         Assert.StartsWith("The free minutes on this PC are used up.", onboarding.NoticeText);
 
-        await _service.SetAccountAsync(app.Call.Credentials.Token!, new { seconds_remaining = 600 });
+        _service.SetAccount(app.Call.Credentials.Token!, account => account.SecondsRemaining = 600);
         await app.Account.RefreshAsync();
         await onboarding.ToggleAsync();
         await AppHarness.Until(() => onboarding.State == TranslatorState.Live);
@@ -71,28 +71,28 @@ public sealed class CallJobTests : IClassFixture<ServiceFixture>, IDisposable
     public async Task A_call_shows_captions_records_goes_direct_when_minutes_run_out_and_resumes_after_a_top_up()
     {
         var token = await _service.TrialTokenAsync();
-        await _service.SetAccountAsync(token, new { seconds_remaining = 5 });
+        _service.SetAccount(token, account => account.SecondsRemaining = 5);
         await using var app = new AppHarness(_service, token: token);
-        app.Settings.Update(s => s with { Captions = true, Microphone = Headset });
+        app.Settings.Update(s => s with { Captions = true, Microphone = Headset, RecordCalls = true });
         await app.Main.InitializeAsync();
 
         await app.Call.ToggleCommand.ExecuteAsync(null);
         await AppHarness.Until(() => app.Call.State == TranslatorState.Live);
-        await app.Call.ToggleRecordingCommand.ExecuteAsync(null);
-        Assert.True(app.Call.IsRecording);
+        await AppHarness.Until(() => app.Call.IsRecording);
         await AppHarness.Until(() => app.Call.Captions.Lines.Any(line => line.Said.Length > 0));
         Assert.True(app.Main.ShowCaptions);
 
         await AppHarness.Until(() => app.Call.State == TranslatorState.Passthrough);
         Assert.Equal("Translation paused — your audio is going through to the call.", app.Call.StatusText);
-        await _service.SetAccountAsync(token, new { seconds_remaining = 600 });
+        _service.SetAccount(token, account => account.SecondsRemaining = 600);
         await app.Account.RefreshAsync();
         await AppHarness.Until(() => app.Call.State == TranslatorState.Live);
         app.Main.Options.VoiceOverLevel = -12;
 
         await app.Call.ToggleCommand.ExecuteAsync(null);
         Assert.Equal(TranslatorState.Idle, app.Call.State);
-        Assert.True(File.Exists(app.Call.LastSaved!.Path));
+        Assert.Equal(Recordings.DirectoryPath, Path.GetDirectoryName(app.Call.LastSaved!.Path));
+        Assert.True(File.Exists(app.Call.LastSaved.Path));
         File.Delete(app.Call.LastSaved.Path);
     }
 
@@ -100,7 +100,7 @@ public sealed class CallJobTests : IClassFixture<ServiceFixture>, IDisposable
     public async Task A_call_that_cannot_open_its_devices_says_why_and_one_without_minutes_opens_the_plans()
     {
         var token = await _service.TrialTokenAsync();
-        await _service.SetAccountAsync(token, new { seconds_remaining = 600 });
+        _service.SetAccount(token, account => account.SecondsRemaining = 600);
         await using var app = new AppHarness(_service, token: token);
         app.Settings.Update(s => s with { Microphone = "Bluetooth Headset" });
         await app.Main.InitializeAsync();
@@ -109,7 +109,7 @@ public sealed class CallJobTests : IClassFixture<ServiceFixture>, IDisposable
         Assert.Equal(TranslatorState.Idle, app.Call.State);
         Assert.Equal(Failure.CallText(FailureReason.DeviceNotFound), app.Call.ErrorText);
 
-        await _service.SetAccountAsync(token, new { seconds_remaining = 0 });
+        _service.SetAccount(token, account => account.SecondsRemaining = 0);
         await app.Account.RefreshAsync();
         await app.Call.StartAsync();
         Assert.Equal(TranslatorState.Idle, app.Call.State);

@@ -21,7 +21,7 @@ public sealed class PlansJobTests(ServiceFixture service) : IClassFixture<Servic
         Assert.Equal(PaywallPhase.Waiting, app.Main.Paywall.Phase);
         Assert.StartsWith(service.Origin + "/checkout/", app.Shell.Opened.Single());
 
-        await service.SetAccountAsync(app.Call.Credentials.Token!, new { subscription_trial_eligible = false });
+        service.SetAccount(app.Call.Credentials.Token!, account => account.SubscriptionTrialEligible = false);
         await app.Main.Paywall.CheckAgainCommand.ExecuteAsync(null);
         Assert.Equal(PaywallPhase.HandOff, app.Main.Paywall.Phase);
     }
@@ -32,7 +32,7 @@ public sealed class PlansJobTests(ServiceFixture service) : IClassFixture<Servic
         await using var app = new AppHarness(service);
         await app.Account.StartTrialAsync();
         var token = app.Call.Credentials.Token!;
-        await service.SetAccountAsync(token, new { subscription_trial_eligible = false });
+        service.SetAccount(token, account => account.SubscriptionTrialEligible = false);
         await app.Account.RefreshAsync();
         app.Main.SetVisible(true);
 
@@ -40,7 +40,7 @@ public sealed class PlansJobTests(ServiceFixture service) : IClassFixture<Servic
         app.Main.Paywall.IsYearly = true;
         Assert.StartsWith("Subscribe for ", app.Main.Paywall.CheckoutLabel);
         await app.Main.Paywall.CheckoutCommand.ExecuteAsync(null);
-        await service.SetAccountAsync(token, new { subscription = true, trial = false, seconds_remaining = 7200 });
+        service.SetAccount(token, account => { account.Subscription = true; account.Trial = false; account.SecondsRemaining = 7200; });
         await app.Main.Paywall.CheckAgainCommand.ExecuteAsync(null);
         Assert.False(app.Main.ShowingPricing);
 
@@ -51,10 +51,10 @@ public sealed class PlansJobTests(ServiceFixture service) : IClassFixture<Servic
             pix => Assert.StartsWith(service.Origin + "/checkout/", pix));
 
         // The plan starts on the card on file; the balance is read again until its minutes arrive.
-        await service.SetAccountAsync(token, new { subscription = false, payment_method = true });
+        service.SetAccount(token, account => { account.Subscription = false; account.PaymentMethod = true; });
         var start = app.Account.StartPlanNowCommand.ExecuteAsync(AccountViewModel.AccountCardSource);
         await AppHarness.Until(() => app.Call.Account!.Subscription);
-        await service.SetAccountAsync(token, new { seconds_remaining = 14400 });
+        service.SetAccount(token, account => account.SecondsRemaining = 14400);
         await start;
         Assert.Equal(240, app.Call.Account!.MinutesRemaining);
     }
@@ -66,18 +66,18 @@ public sealed class PlansJobTests(ServiceFixture service) : IClassFixture<Servic
         await app.Account.StartTrialAsync();
         var token = app.Call.Credentials.Token!;
 
-        await service.SetAccountAsync(token, new { seconds_remaining = 300 });
+        service.SetAccount(token, account => account.SecondsRemaining = 300);
         await app.Account.RefreshAsync();
         Assert.Equal("Free minutes · 5 min left", app.Main.Banners.FreeMinutesText);
         Assert.False(app.Main.Banners.FreeMinutesWarning);
         Assert.Equal(PaywallTrigger.FreeBanner, app.Main.Banners.FreeMinutesTrigger);
 
-        await service.SetAccountAsync(token, new { seconds_remaining = 0 });
+        service.SetAccount(token, account => account.SecondsRemaining = 0);
         await app.Account.RefreshAsync();
         Assert.Equal("Free minutes used", app.Main.Banners.FreeMinutesText);
         Assert.True(app.Main.Banners.FreeMinutesWarning);
 
-        await service.SetAccountAsync(token, new { trial = false, plan = "minutes" });
+        service.SetAccount(token, account => { account.Trial = false; account.Plan = "minutes"; });
         await app.Account.RefreshAsync();
         Assert.True(app.Main.ShowOutOfMinutesBanner);
         Assert.Equal("Add minutes to start translating again.", app.Main.OutOfMinutesText);

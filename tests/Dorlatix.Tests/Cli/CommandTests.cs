@@ -147,7 +147,7 @@ public sealed class CommandTests : IClassFixture<ServiceFixture>, IDisposable
         Assert.Equal(0, await FileTestCommand.RunAsync(new FileTestOptions(Tone("a.wav"), "es", translated, Unpaced: true, Token: token), _output, default));
         Assert.Contains("minutes exhausted", _output.ToString());
 
-        await _service.SetAccountAsync(token, new { seconds_remaining = 120 });
+        _service.SetAccount(token, account => account.SecondsRemaining = 120);
         Assert.Equal(0, await FileTestCommand.RunAsync(new FileTestOptions(Tone("a.wav"), "es", translated, Unpaced: true, Token: token), _output, default));
         Assert.Contains("said:  ", _output.ToString());
         Assert.True(WavFile.Read(translated).Duration > 1);
@@ -178,7 +178,7 @@ public sealed class CommandTests : IClassFixture<ServiceFixture>, IDisposable
     public async Task Playground_stops_when_the_minutes_run_out()
     {
         var token = await _service.TrialTokenAsync();
-        await _service.SetAccountAsync(token, new { seconds_remaining = 1 });
+        _service.SetAccount(token, account => account.SecondsRemaining = 1);
 
         Assert.Equal(0, await PlaygroundCommand.RunAsync(new PlaygroundOptions("es") { Seconds = 10, Token = token }, _output, default));
 

@@ -14,7 +14,7 @@ public sealed class PlaygroundTests(ServiceFixture service) : IClassFixture<Serv
     public async Task Out_of_minutes_the_playground_stops_instead_of_passing_the_microphone_through()
     {
         var token = await service.TrialTokenAsync();
-        await service.SetAccountAsync(token, new { seconds_remaining = 1 });
+        service.SetAccount(token, account => account.SecondsRemaining = 1);
         var tone = Enumerable.Range(0, 48_000 * 4).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 48_000)).ToArray();
         using var microphone = new FileInputEndpoint(new WavAudio(tone, 48_000), "microphone.wav");
         using var speaker = new FileOutputEndpoint(Path.Combine(_folder, "speaker.wav"), 48_000);

@@ -40,7 +40,7 @@ public class TranslationSessionTests(ServiceFixture service) : IClassFixture<Ser
     public async Task A_relay_session_becomes_ready_and_answers_speech_with_audio_both_transcripts_and_a_balance()
     {
         var token = await service.TrialTokenAsync();
-        await service.SetAccountAsync(token, new { seconds_remaining = 60 });
+        service.SetAccount(token, account => account.SecondsRemaining = 60);
         await using var session = Session(new TranslationCredential.DorlatixToken(token), To(service.Origin));
         var events = Events(session);
 

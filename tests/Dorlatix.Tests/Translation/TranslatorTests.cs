@@ -17,7 +17,7 @@ public sealed class TranslatorTests(ServiceFixture service) : IClassFixture<Serv
     public async Task A_call_carries_audio_both_ways_through_the_cables_and_records_it()
     {
         var token = await service.TrialTokenAsync();
-        await service.SetAccountAsync(token, new { seconds_remaining = 600 });
+        service.SetAccount(token, account => account.SecondsRemaining = 600);
         var tone = Enumerable.Range(0, 48_000 * 4).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 48_000)).ToArray();
         using var microphone = new FileInputEndpoint(new WavAudio(tone, 48_000), "microphone.wav");
         var speakerPath = Path.Combine(_folder, "speaker.wav");

@@ -250,6 +250,10 @@ public sealed partial class CallViewModel : ObservableObject
         {
             await translator.StartAsync(passthrough);
             NoteEchoRisk(translator);
+            if (_settings.Current.RecordCalls)
+            {
+                await StartRecordingAsync();
+            }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
