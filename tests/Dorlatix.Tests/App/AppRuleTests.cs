@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Dorlatix.App.Services;
 using Dorlatix.App.ViewModels;
 using Microsoft.Extensions.Time.Testing;
@@ -58,6 +60,43 @@ public sealed class AppRuleTests(ServiceFixture service) : IClassFixture<Service
             L10n.Language = "en";
             L10n.Lookup = null;
         }
+    }
+
+    [Fact]
+    public async Task Each_shipped_translation_loads_fills_its_keys_placeholders_and_translates_what_the_call_shows()
+    {
+        var markers = Enumerable.Range(7001, 9).Cast<object?>().ToArray();
+        try
+        {
+            foreach (var language in AppLanguage.Shipped.Where(language => language != "en"))
+            {
+                var path = Path.Combine(AppContext.BaseDirectory, "Strings", language + ".json");
+                var keys = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllBytes(path))!.Keys;
+                var translation = ResourceStrings.Create(language);
+                Assert.NotNull(translation);
+                L10n.Language = language;
+                foreach (var key in keys)
+                {
+                    L10n.Lookup = null;
+                    var english = Filled(key);
+                    L10n.Lookup = translation;
+                    Assert.True(english == Filled(key), $"{language}: {key} -> {L10n.Get(key)}");
+                }
+            }
+
+            await using var app = new AppHarness(service);
+            L10n.Language = "es";
+            L10n.Lookup = ResourceStrings.Create("es");
+            Assert.Equal("Desactivado", app.Call.StateLabel);
+        }
+        finally
+        {
+            L10n.Language = "en";
+            L10n.Lookup = null;
+        }
+
+        // The arguments and percent signs that Format fills in, in order: the same for a key and its translation.
+        string Filled(string key) => string.Join(' ', Regex.Matches(L10n.Format(key, markers), @"70\d\d|%").Select(match => match.Value).Order());
     }
 
     [Fact]
