@@ -95,7 +95,7 @@ public sealed class AppRuleTests(ServiceFixture service) : IClassFixture<Service
             L10n.Lookup = null;
         }
 
-        // The arguments and percent signs that Format fills in, in order: the same for a key and its translation.
+        // The arguments and percent signs that Format fills in, sorted: the same for a key and its translation.
         string Filled(string key) => string.Join(' ', Regex.Matches(L10n.Format(key, markers), @"70\d\d|%").Select(match => match.Value).Order());
     }
 
