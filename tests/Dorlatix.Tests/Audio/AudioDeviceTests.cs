@@ -90,6 +90,32 @@ public sealed class AudioDeviceTests
     }
 
     [Fact]
+    public async Task A_render_endpoint_stopped_by_its_device_plays_again_when_started()
+    {
+        var headphones = new StandInEndpoint { Id = "{0.0.0.00000000}.{headphones}", Name = "Headphones (USB Audio)", Flow = DataFlow.Render };
+        StandInDevices.Add(headphones);
+        try
+        {
+            using var render = new WasapiRenderEndpoint(AudioDevices.Find(headphones.Name, Playback));
+            var (stopped, rendered) = (0, 0);
+            render.Stopped += (_, e) => stopped += e.DeviceLost ? 1 : 0;
+            render.Render = _ => Interlocked.Increment(ref rendered);
+            render.Start();
+
+            StandInDevices.Add(headphones with { State = DeviceState.Unplugged });
+            await Dorlatix.Tests.App.AppHarness.Until(() => Volatile.Read(ref stopped) == 1);
+            StandInDevices.Add(headphones);
+            render.Start();
+            var before = Volatile.Read(ref rendered);
+            await Dorlatix.Tests.App.AppHarness.Until(() => Volatile.Read(ref rendered) > before + 5);
+        }
+        finally
+        {
+            StandInDevices.Remove(headphones.Id);
+        }
+    }
+
+    [Fact]
     public void The_device_observer_fires_once_for_a_burst_of_changes()
     {
         var time = new FakeTimeProvider();

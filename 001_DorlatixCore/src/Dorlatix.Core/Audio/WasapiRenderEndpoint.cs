@@ -162,6 +162,7 @@ public sealed class WasapiRenderEndpoint : IAudioOutputEndpoint
             return;
         }
 
+        _running = false;
         WasapiSupport.RaiseStopped(this, Stopped, WasapiSupport.Map(error, _device) ?? error);
     }
 }

@@ -218,6 +218,11 @@ public sealed class Translator : IAsyncDisposable
             if (_state != TranslatorState.Idle)
                 return;
 
+            _ready.Clear();
+            _wasLive = false;
+            _signedOut = false;
+            Array.Clear(_retiredDrops);
+            _retiredSpeech = default;
             SetState(TranslatorState.Starting);
             try
             {
