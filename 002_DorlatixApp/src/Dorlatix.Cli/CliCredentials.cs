@@ -39,7 +39,8 @@ internal static class CliCredentials
                 account = await new DorlatixApi(http, origin).GetAccountAsync(token, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception error) when (
-                error is DorlatixApiException or HttpRequestException or TaskCanceledException)
+                error is DorlatixApiException or HttpRequestException
+                || error is TaskCanceledException && !cancellationToken.IsCancellationRequested)
             {
                 Log.Warn($"could not read the account ({error.Message}); the OpenAI key needs an account check to be used");
             }

@@ -55,9 +55,9 @@ public sealed class AppHarness : IAsyncDisposable
     public Updater Updater { get; }
     public MainViewModel Main { get; }
 
-    /// <summary>The onboarding window's view model, as AppHost makes it per window.</summary>
-    public OnboardingViewModel Onboarding(TimeProvider? time = null) => new(Account, Devices, Languages, Settings,
-        WindowsShell.ProbeMicrophoneAsync, config => new EnginePlayground(new Playground(config, Time)), Shell, Ui, Telemetry, time ?? Time);
+    /// <summary>The onboarding window's view model, as AppHost makes it per window; <paramref name="wrap"/> may hold each playground.</summary>
+    public OnboardingViewModel Onboarding(TimeProvider? time = null, Func<IPlayground, IPlayground>? wrap = null) => new(Account, Devices, Languages, Settings,
+        WindowsShell.ProbeMicrophoneAsync, config => (wrap ?? (run => run))(new EnginePlayground(new Playground(config, Time))), Shell, Ui, Telemetry, time ?? Time);
 
     /// <summary>Waits, up to ten seconds, for <paramref name="condition"/>.</summary>
     public static async Task Until(Func<bool> condition)

@@ -35,7 +35,7 @@ public sealed class AppJobTests(ServiceFixture service) : IClassFixture<ServiceF
     }
 
     [Fact]
-    public async Task An_update_is_found_downloaded_verified_and_handed_to_the_installer()
+    public async Task An_update_is_found_forgotten_when_closed_then_downloaded_verified_and_handed_to_the_installer()
     {
         var package = RandomNumberGenerator.GetBytes(300_000);
         File.WriteAllBytes(Path.Combine(service.Releases, "Dorlatix-0.2.0.msi"), package);
@@ -44,6 +44,9 @@ public sealed class AppJobTests(ServiceFixture service) : IClassFixture<ServiceF
         var quit = false;
         app.Updater.QuitRequested += (_, _) => quit = true;
 
+        await update.CheckCommand.ExecuteAsync(null);
+        update.CloseCommand.Execute(null);
+        Assert.False(update.ShowBanner);
         await update.CheckCommand.ExecuteAsync(null);
         Assert.Equal("Dorlatix 0.2.0 is ready to download", update.Title);
         await update.UpdateCommand.ExecuteAsync(null);

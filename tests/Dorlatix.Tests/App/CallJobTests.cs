@@ -68,6 +68,28 @@ public sealed class CallJobTests : IClassFixture<ServiceFixture>, IDisposable
     }
 
     [Fact]
+    public async Task Onboarding_stopped_while_its_playground_opens_is_not_opened_again()
+    {
+        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        await using var app = new AppHarness(_service);
+        var held = new TaskCompletionSource();
+        HeldPlayground? run = null;
+        using var onboarding = app.Onboarding(time, playground => run = new HeldPlayground(playground, held.Task));
+        await onboarding.OpenAsync();
+        _service.SetAccount(app.Call.Credentials.Token!, account => account.SecondsRemaining = 600);
+        await app.Account.RefreshAsync();
+
+        var starting = onboarding.ToggleAsync();
+        await AppHarness.Until(() => run?.Started == true);
+        await onboarding.ToggleAsync();
+        held.SetResult();
+        await starting;
+
+        Assert.False(onboarding.IsPreparing);
+        Assert.Equal(TranslatorState.Idle, onboarding.State);
+    }
+
+    [Fact]
     public async Task A_call_shows_captions_records_goes_direct_when_minutes_run_out_and_resumes_after_a_top_up()
     {
         var token = await _service.TrialTokenAsync();
@@ -115,5 +137,32 @@ public sealed class CallJobTests : IClassFixture<ServiceFixture>, IDisposable
         Assert.Equal(TranslatorState.Idle, app.Call.State);
         Assert.True(app.Main.ShowingPricing);
         Assert.Equal(PaywallTrigger.OutOfMinutes, app.Main.Paywall.Trigger);
+    }
+
+    /// <summary>The app's playground with its start held until the test lets it go.</summary>
+    private sealed class HeldPlayground(IPlayground playground, Task held) : IPlayground
+    {
+        public bool Started { get; private set; }
+
+        public event EventHandler<TranslatorEvent>? EventRaised
+        {
+            add => playground.EventRaised += value;
+            remove => playground.EventRaised -= value;
+        }
+
+        public bool EchoCancellationActive => playground.EchoCancellationActive;
+
+        public SpeechTotals Speech => playground.Speech;
+
+        public string MicrophoneName => playground.MicrophoneName;
+
+        public async Task StartAsync(CancellationToken cancellationToken = default)
+        {
+            Started = true;
+            await held;
+            await playground.StartAsync(cancellationToken);
+        }
+
+        public ValueTask DisposeAsync() => playground.DisposeAsync();
     }
 }

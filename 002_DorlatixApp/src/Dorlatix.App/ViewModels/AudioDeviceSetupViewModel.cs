@@ -128,8 +128,13 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
 
         Log.Info("audio devices: installed, waiting for Windows to take them");
         var appeared = true;
-        foreach (var package in _installed) {
-            appeared &= await _installer.DeviceAppearedAsync(package.Device, package.Kind, cancellationToken);
+        try {
+            foreach (var package in _installed) {
+                appeared &= await _installer.DeviceAppearedAsync(package.Device, package.Kind, cancellationToken);
+            }
+        } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
+            Stage = AudioDeviceSetupStage.Idle;
+            return;
         }
 
         _devices.Refresh();

@@ -168,11 +168,11 @@ public sealed partial class Telemetry : ITelemetry, IDisposable
     /// </summary>
     private void Flush()
     {
-        var batch = Take();
-        if (batch is not { Count: > 0 }) return;
-        var inFlight = Task.Run(() => SendAsync(batch, CancellationToken.None));
         lock (_lock)
         {
+            var batch = Take();
+            if (batch is not { Count: > 0 }) return;
+            var inFlight = Task.Run(() => SendAsync(batch, CancellationToken.None));
             _inFlight.RemoveAll(task => task.IsCompleted);
             _inFlight.Add(inFlight);
         }

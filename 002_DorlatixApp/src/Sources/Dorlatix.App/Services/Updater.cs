@@ -115,7 +115,7 @@ public sealed class Updater : IDisposable {
     public void Dismiss() {
         if (IsBusy) return;
         Set(State is { Stage: UpdateStage.Ready } ready ? ready
-            : State.Release is { } available ? new UpdateState(UpdateStage.Available, available)
+            : State is { Stage: not UpdateStage.Available, Release: { } available } ? new UpdateState(UpdateStage.Available, available)
             : new UpdateState(UpdateStage.Idle));
     }
 

@@ -480,6 +480,7 @@ public sealed partial class OnboardingViewModel : ObservableObject, IDisposable
             return;
         }
         _run = null;
+        _stopRequested = _startTask is { IsCompleted: false };
         if (State != TranslatorState.Failed) State = TranslatorState.Stopping;
         _released = ReleaseRunAsync(run, _released);
         await _released;

@@ -755,6 +755,7 @@ public sealed partial class CallViewModel : ObservableObject
         if (state != TranslatorState.Live)
         {
             _waiting.Clear();
+            OnPropertyChanged(nameof(IsWaitingForTranslation));
         }
     }
 

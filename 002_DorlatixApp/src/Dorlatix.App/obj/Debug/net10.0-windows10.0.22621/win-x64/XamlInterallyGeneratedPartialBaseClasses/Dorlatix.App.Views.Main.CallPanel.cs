@@ -1673,14 +1673,14 @@ namespace Dorlatix.App.Views.Main
                     {
                         if (cache_ViewModel_Call_Captions_Lines != null)
                         {
-                            cache_ViewModel_Call_Captions_Lines.PropertyChanged -= PropertyChanged_ViewModel_Call_Captions_Lines;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)cache_ViewModel_Call_Captions_Lines).PropertyChanged -= PropertyChanged_ViewModel_Call_Captions_Lines;
                             cache_ViewModel_Call_Captions_Lines.CollectionChanged -= CollectionChanged_ViewModel_Call_Captions_Lines;
                             cache_ViewModel_Call_Captions_Lines = null;
                         }
                         if (obj != null)
                         {
                             cache_ViewModel_Call_Captions_Lines = obj;
-                            obj.PropertyChanged += PropertyChanged_ViewModel_Call_Captions_Lines;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)obj).PropertyChanged += PropertyChanged_ViewModel_Call_Captions_Lines;
                             obj.CollectionChanged += CollectionChanged_ViewModel_Call_Captions_Lines;
                         }
                     }
