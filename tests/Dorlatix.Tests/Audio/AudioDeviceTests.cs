@@ -1,4 +1,5 @@
 using Dorlatix.Core.Audio;
+using Dorlatix.Tests.App;
 using Microsoft.Extensions.Time.Testing;
 using NAudio.CoreAudioApi;
 using NAudio.Wasapi.StandIn;
@@ -103,11 +104,11 @@ public sealed class AudioDeviceTests
             render.Start();
 
             StandInDevices.Add(headphones with { State = DeviceState.Unplugged });
-            await Dorlatix.Tests.App.AppHarness.Until(() => Volatile.Read(ref stopped) == 1);
+            await AppHarness.Until(() => Volatile.Read(ref stopped) == 1);
             StandInDevices.Add(headphones);
             render.Start();
             var before = Volatile.Read(ref rendered);
-            await Dorlatix.Tests.App.AppHarness.Until(() => Volatile.Read(ref rendered) > before + 5);
+            await AppHarness.Until(() => Volatile.Read(ref rendered) > before + 5);
         }
         finally
         {
