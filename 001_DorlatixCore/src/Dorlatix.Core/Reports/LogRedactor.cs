@@ -162,7 +162,7 @@ public static partial class LogRedactor
             Words);
 
         var onHealthLine = OnHealthLine(stripped);
-        var redacted = Secrets.Replace(matcher, stripped,
+        return Secrets.Replace(matcher, stripped,
             match =>
             {
                 if (onHealthLine(match)) return match.Value;
@@ -173,8 +173,6 @@ public static partial class LogRedactor
                     : DeviceMask(match.Value, context.Salt) ?? match.Value;
             },
             ref count);
-
-        return redacted;
     }
 
     static void FindDevices(string text, Dictionary<string, string?> masks, string salt)

@@ -6,7 +6,7 @@ using System.IO.Compression;
 /// Writes the zip. One report is one problem — a user's root cause rides along with their log.
 public static class ReportArchive
 {
-    /// The report inside, in the schema of §12.7-8. A fixed name, since you may not know which account a file belongs to.
+    /// The report inside. A fixed name, since you may not know which account a file belongs to.
     public const string ReportEntry = "report.json";
 
     /// The warm log, already redacted.

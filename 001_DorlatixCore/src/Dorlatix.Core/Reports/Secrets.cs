@@ -10,7 +10,7 @@ public static partial class Secrets
     public const string MaskedJwt = "<jwt>";
     public const string MaskedAccountCode = "<account code>";
 
-    /// A live inference key: sk- and the rest of its token. Conservative — §10's failure is a key that leaked, not a masking that skipped a token nobody had; over-scrubbing the message substring is the chosen trade.
+    /// A live inference key: sk- and the rest of its token. Conservative — the failure to avoid is a key that leaked, not a masking that skipped a token nobody had; over-scrubbing the message substring is the chosen trade.
     [GeneratedRegex(@"(?<![A-Za-z0-9_])sk-[A-Za-z0-9_\-*.…]+", RegexOptions.CultureInvariant)] public static partial Regex KeyPattern();
 
     /// A Supabase access token — a base64 header, a base64 claim body, a signature, in that order.
@@ -27,19 +27,19 @@ public static partial class Secrets
     internal static string Mask(string text, ref int count)
     {
         ArgumentNullException.ThrowIfNull(text);
-        var token = Replace(JwtPattern(), text, _ => MaskedJwt, ref count);
-        var key = Replace(KeyPattern(), token, _ => MaskedKey, ref count);
-        return Replace(AccountCodePattern(), key, MaskAccountCode, ref count);
+        var withoutJwts = Replace(JwtPattern(), text, _ => MaskedJwt, ref count);
+        var withoutKeys = Replace(KeyPattern(), withoutJwts, _ => MaskedKey, ref count);
+        return Replace(AccountCodePattern(), withoutKeys, MaskAccountCode, ref count);
     }
 
     internal static string Replace(Regex pattern, string text, Func<Match, string> replacement, ref int count)
     {
-        var matches = pattern.Match(text);
-        if (!matches.Success) return text;
+        var first = pattern.Match(text);
+        if (!first.Success) return text;
 
         var output = new StringBuilder(text.Length);
         var from = 0;
-        for (var m = matches; m.Success; m = m.NextMatch())
+        for (var m = first; m.Success; m = m.NextMatch())
         {
             var replaced = replacement(m);
             if (!string.Equals(replaced, m.Value, StringComparison.Ordinal)) count++;

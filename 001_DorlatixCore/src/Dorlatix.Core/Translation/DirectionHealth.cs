@@ -67,14 +67,14 @@ internal sealed class DirectionHealth(string label, TimeProvider time, OutputSta
 
     private void Write(Counters now, string suffix)
     {
-        var translated = (now.TranslatedFrames - _last.TranslatedFrames) / 24_000d;
+        var translated = (now.TranslatedFrames - _last.TranslatedFrames) / (double)TranslationSession.SampleRate;
         var lastTranslation = now.LastTranslatedTicks == 0
             ? "no translation yet"
             : Invariant($"last translation {(time.GetUtcNow().UtcTicks - now.LastTranslatedTicks) / (double)TimeSpan.TicksPerSecond:F0} s ago");
         var gate = now.GateClosed is { } closed ? Invariant($", gate {(closed ? "closed" : "open")} ({now.GateClosedSeconds:F0} s closed)") : "";
         var gain = now.NormalizerGain is { } g ? Invariant($", normalizer {20 * Math.Log10(Math.Max(g, 1e-6)):+0;-0} dB") : "";
         Log.Info(Invariant($"[{label}] health{suffix}: captured {_captured / inputRate:F1} s ({_speech / inputRate:F1} s speech), ")
-            + Invariant($"received {(now.FramesReceived - _last.FramesReceived) / 24_000d:F1} s ({translated:F1} s speech), ")
+            + Invariant($"received {(now.FramesReceived - _last.FramesReceived) / (double)TranslationSession.SampleRate:F1} s ({translated:F1} s speech), ")
             + Invariant($"transcripts {now.InputTranscripts - _last.InputTranscripts} heard / {now.OutputTranscripts - _last.OutputTranscripts} said, ")
             + Invariant($"played {(now.PlayedFrames - _last.PlayedFrames) / outputRate:F1} s, ")
             + Invariant($"{now.Underruns - _last.Underruns} underruns ({(now.UnderrunFrames - _last.UnderrunFrames) * 1000 / outputRate:F0} ms), ")

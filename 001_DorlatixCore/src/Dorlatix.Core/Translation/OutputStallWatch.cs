@@ -88,7 +88,7 @@ internal sealed class OutputStallWatch
         // otherwise it follows the input level.
         if (!_requireTranscript)
         {
-            if (levelDb > -35)
+            if (levelDb > TranslationPipeline.SpeechThresholdDb)
             {
                 _lastLoudAt = now;
                 _speechSince ??= now;
@@ -163,8 +163,8 @@ internal sealed class OutputStallWatch
             // that is longer but still within a pause.
             var gap = now - _lastWordAt;
             TimeSpan cadence = Word * words;
-            TimeSpan owed = gap is { } measured && measured <= Pause && measured > cadence
-                ? measured
+            TimeSpan owed = gap <= Pause && gap > cadence
+                ? gap
                 : cadence;
             _owed += owed;
             _lastWordAt = now;

@@ -108,7 +108,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
         _passthroughBuffer = new FloatRingBuffer((int)(outRate * 4));
         _ducker = config.VoiceOverGainDb is { } gain
             ? new Ducker(gain, config.VoiceOverDuckDb, outRate) : null;
-        _outputResampler = new SincResampler(24_000, outRate);
+        _outputResampler = new SincResampler(TranslationSession.SampleRate, outRate);
         _underruns = new PlaybackUnderruns((int)(outRate * 2));
         InitEncoder();
         _health = new DirectionHealth(config.Label, _time, _stallWatch, config.Input.SampleRate, outRate);
@@ -128,11 +128,11 @@ internal sealed class TranslationPipeline : IAsyncDisposable
     public long FramesReceived => Interlocked.Read(in _framesReceived);
 
     /// <summary>Seconds of captured input above <see cref="SpeechThresholdDb"/> since <c>Start</c>.</summary>
-    public double SpeechSeconds => Interlocked.Read(in _speechFrames) / (double)_config.Input.SampleRate;
+    public double SpeechSeconds => Interlocked.Read(in _speechFrames) / _config.Input.SampleRate;
 
     /// <summary>Seconds of translated audio received above <see cref="OutputFloorDb"/> since
     /// <c>Start</c>.</summary>
-    public double TranslatedSeconds => Interlocked.Read(in _translatedFrames) / 24_000d;
+    public double TranslatedSeconds => Interlocked.Read(in _translatedFrames) / (double)TranslationSession.SampleRate;
 
     public RingDrops Drops => new(
         _captureRing.DroppedFrames,
@@ -254,8 +254,8 @@ internal sealed class TranslationPipeline : IAsyncDisposable
             await session.DisposeAsync().ConfigureAwait(false);
         }
 
-        Log.Info(Invariant($"[{Label}] stopped: sent {FramesSent / 24_000d:F1}s, ") +
-                 Invariant($"received {FramesReceived / 24_000d:F1}s of audio") +
+        Log.Info(Invariant($"[{Label}] stopped: sent {FramesSent / (double)TranslationSession.SampleRate:F1}s, ") +
+                 Invariant($"received {FramesReceived / (double)TranslationSession.SampleRate:F1}s of audio") +
                  $"{UnderrunSummary()}{GateSummary()}");
     }
 
@@ -359,7 +359,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
     private void InitEncoder()
     {
         double inRate = _config.Input.SampleRate;
-        _inputResampler = new SincResampler(inRate, 24_000d);
+        _inputResampler = new SincResampler(inRate, TranslationSession.SampleRate);
         _voiceOverResampler = new SincResampler(inRate, _config.Output.SampleRate);
         _normalizer = _config.NormalizeInput
             ? new InputNormalizer(targetDbfs: -20f, maxGainDb: 18f, noiseFloorDbfs: SpeechThresholdDb - 20f,
@@ -367,7 +367,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
             : null;
         _gate = _config.SilenceGate ? new SilenceGate(_time, SentSpeechDb, holdSeconds: 30) : null;
 
-        _chunkFrames = (int)(24_000d * _config.ChunkSeconds);
+        _chunkFrames = (int)(TranslationSession.SampleRate * _config.ChunkSeconds);
         int captureScratch = (int)Math.Ceiling(inRate); // at most a second per drain.
         _captured = new float[captureScratch];
         _resampled = new float[Math.Max(_inputResampler.MaxOutput(_captured.Length),
@@ -505,7 +505,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
         }
 
         // Until the session is ready the stall watch sees silence.
-        WatchOutput(_sessionReady ? inputDb : -120f);
+        WatchOutput(_sessionReady ? inputDb : Pcm16.SilenceDbfs);
 
         LogLevels(inputDb);
         HealthBlock(inputDb, captured.Length);
@@ -596,7 +596,7 @@ internal sealed class TranslationPipeline : IAsyncDisposable
             Invariant($", voice-over gain {20 * Math.Log10(Math.Max(_ducker.CurrentGain, 1e-6)):F0} dB");
         string gated = _gate is { IsClosed: true } ? ", silence gate closed" : "";
         Log.Debug(Invariant($"[{Label}] input {level:F0} dBFS, translation buffer ") +
-                  Invariant($"{_translationBuffer.Available / (double)_config.Output.SampleRate:F2}s{ducking}{gated}"));
+                  Invariant($"{_translationBuffer.Available / _config.Output.SampleRate:F2}s{ducking}{gated}"));
     }
 
     private string GateSummary() =>
@@ -621,10 +621,10 @@ internal sealed class TranslationPipeline : IAsyncDisposable
         long basis = heard != 0 ? heard : Interlocked.Read(in _firstSpeechSentAt);
         if (basis == 0 || Interlocked.Exchange(ref _firstAudioReported, 1) != 0) return;
 
-        var waitMs = TimeSpan.FromTicks(_time.GetUtcNow().UtcTicks - basis) + PlaybackCushion;
+        var latency = TimeSpan.FromTicks(_time.GetUtcNow().UtcTicks - basis) + PlaybackCushion;
         string phase = heard != 0 ? "after speech was first transcribed" : "after the first speech sent (level)";
-        Log.Info(Invariant($"[{Label}] first translated audio {waitMs.TotalSeconds:F2} s {phase}"));
-        Raise(new PipelineEvent.FirstAudio(waitMs));
+        Log.Info(Invariant($"[{Label}] first translated audio {latency.TotalSeconds:F2} s {phase}"));
+        Raise(new PipelineEvent.FirstAudio(latency));
     }
 
     // ------------------------------------------------------------------

@@ -194,9 +194,9 @@ namespace Dorlatix.Core.Translation
             timer = null;
         }
 
-        private static bool IsSpeech(ReadOnlySpan<byte> pcm16) => LouderThan(pcm16, -35f);
+        private static bool IsSpeech(ReadOnlySpan<byte> pcm16) => LouderThan(pcm16, TranslationPipeline.SpeechThresholdDb);
 
-        private static bool IsTranslatedSpeech(ReadOnlySpan<byte> pcm16) => LouderThan(pcm16, -70f);
+        private static bool IsTranslatedSpeech(ReadOnlySpan<byte> pcm16) => LouderThan(pcm16, TranslationPipeline.OutputFloorDb);
 
         private static bool LouderThan(ReadOnlySpan<byte> pcm16, float dbfs)
         {
@@ -271,16 +271,16 @@ namespace Dorlatix.Core.Translation
             DisposeTimer(ref _rotationTimer);
             if (connection.ExpiresAt is not { } expiresAt) return;
             var untilHard = expiresAt - _time.GetUtcNow();
-            var margin = untilHard - RotationMargin;
+            var delay = untilHard - RotationMargin;
             // A session that becomes ready inside the margin would otherwise
             // schedule its own rotation in the past and loop forever.
-            if (margin < TimeSpan.FromSeconds(10)) margin = Max(untilHard / 2, TimeSpan.FromSeconds(5));
-            _rotationTimer = After(margin, () =>
+            if (delay < TimeSpan.FromSeconds(10)) delay = Max(untilHard / 2, TimeSpan.FromSeconds(5));
+            _rotationTimer = After(delay, () =>
             {
                 DisposeTimer(ref _rotationTimer);
                 Open("session expires in " + Seconds(RotationMargin) + "s");
             });
-            Log.Debug($"[{_label}] rotation scheduled in {Seconds(margin)}s");
+            Log.Debug($"[{_label}] rotation scheduled in {Seconds(delay)}s");
         }
 
         private void BeginStop()
@@ -383,8 +383,8 @@ namespace Dorlatix.Core.Translation
         private void OnCreated(ServerMessage message, Connection connection)
         {
             connection.SessionId = message.SessionId ?? "?";
-            if (message.ExpiresAt is { } jwtExpiry)
-                connection.ExpiresAt = DateTimeOffset.FromUnixTimeMilliseconds((long)(jwtExpiry * 1000.0));
+            if (message.ExpiresAt is { } expiresAt)
+                connection.ExpiresAt = DateTimeOffset.FromUnixTimeMilliseconds((long)(expiresAt * 1000.0));
             // Over the relay the socket is already configured by the
             // URL and the JWT.
             if (_credential is TranslationCredential.OpenAiKey)

@@ -94,7 +94,7 @@ public sealed class Translator : IAsyncDisposable
         : this(
             config,
             null,
-            new SessionFactory((c, o, l, t) => new TranslationSession(c, o, l, t)),
+            (c, o, l, t) => new TranslationSession(c, o, l, t),
             timeProvider ?? TimeProvider.System)
     {
         var devices = CallDevices.Resolve(config);
@@ -287,13 +287,13 @@ public sealed class Translator : IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         if (_recorder is not null)
             return;
-        var (outgoing, incoming) = (_pipelines[0], _pipelines[1]);
+        var (outgoing, incoming) = (_pipelines[(int)Direction.Outgoing], _pipelines[(int)Direction.Incoming]);
         if (outgoing is null || incoming is null)
             return;
 
-        _recordingRates[0] = outgoing.OutputSampleRate;
-        _recordingRates[1] = incoming.OutputSampleRate;
-        _recorder = new CallRecorder(path, _recordingRates[0], _recordingRates[1], _time);
+        _recordingRates[(int)Direction.Outgoing] = outgoing.OutputSampleRate;
+        _recordingRates[(int)Direction.Incoming] = incoming.OutputSampleRate;
+        _recorder = new CallRecorder(path, _recordingRates[(int)Direction.Outgoing], _recordingRates[(int)Direction.Incoming], _time);
         AttachTap(Direction.Outgoing, outgoing);
         AttachTap(Direction.Incoming, incoming);
     });
@@ -625,9 +625,8 @@ public sealed class Translator : IAsyncDisposable
             return;
         }
 
-        var label = _config.Label(direction);
         Log.Warn(
-            $"[{label}] device lost ({error.Message}); restarting once the device list settles");
+            $"[{_config.Label(direction)}] device lost ({error.Message}); restarting once the device list settles");
         _lost.Add(direction);
         _lostSince[(int)direction] ??= _time.GetUtcNow();
 
@@ -725,9 +724,8 @@ public sealed class Translator : IAsyncDisposable
             var failed = Retire(direction);
             _ = StopQuietlyAsync(direction, failed.Pipeline, failed.Endpoints);
 
-            var quietLabel = _config.Label(direction);
             Log.Warn(
-                $"[{quietLabel}] could not reopen the devices yet: {ex.Message}");
+                $"[{_config.Label(direction)}] could not reopen the devices yet: {ex.Message}");
             _lastRebuildError[(int)direction] = ex;
             Raise(new TranslatorEvent.DeviceLost(direction));
             return ex;
@@ -736,8 +734,7 @@ public sealed class Translator : IAsyncDisposable
         _lost.Remove(direction);
         _lostSince[(int)direction] = null;
         _lastRebuildError[(int)direction] = null;
-        var label = _config.Label(direction);
-        Log.Info($"[{label}] restarted on the current devices");
+        Log.Info($"[{_config.Label(direction)}] restarted on the current devices");
         Raise(new TranslatorEvent.DeviceRestarted(direction));
         return null;
     }
@@ -837,7 +834,7 @@ public sealed class Translator : IAsyncDisposable
             var status = read();
             if (status is null)
                 return;
-            var speechSeconds = _retiredSpeech.Mine + (_pipelines[0]?.SpeechSeconds ?? 0);
+            var speechSeconds = _retiredSpeech.Mine + (_pipelines[(int)Direction.Outgoing]?.SpeechSeconds ?? 0);
             changed = watch.Update(status.Value, speechSeconds);
         }
         else

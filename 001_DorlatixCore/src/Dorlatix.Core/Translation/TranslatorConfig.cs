@@ -3,8 +3,7 @@ using Dorlatix.Core.Audio;
 namespace Dorlatix.Core.Translation;
 
 /// The tunable settings of a session: the credential and languages plus the
-/// kwargs the Python client takes after `speak`/`respond` (device names, the
-/// VoiceOver policy, and echo cancellation).
+/// device names, the VoiceOver policy, and echo cancellation.
 public sealed record TranslatorConfig(
     TranslationCredential Credential,
     string MyLanguage,
@@ -21,9 +20,9 @@ public sealed record TranslatorConfig(
     public string VirtualMicrophone { get; init; } = "CABLE Input";
     public string VirtualSpeaker { get; init; } = "Hi-Fi Cable Output";
 
-    /// Resolved endpoints for the NET engine. A host resolves these from the
+    /// Resolved endpoints. A host resolves these from the
     /// picked (or auto-detected) device names against the real adapters
-    /// (`AudioDevices.FindCapture` / `FindRender`); unset, it falls back to
+    /// (`AudioDevices.Find`); unset, it falls back to
     /// the OS default endpoints — virtual-cable auto-detection is a host
     /// concern, not the engine's.
     public IAudioInputEndpoint? MicrophoneEndpoint { get; init; }
@@ -50,7 +49,7 @@ public sealed record TranslatorConfig(
     public bool TranscribeInput { get; init; } = true;
     public bool SilenceGate { get; init; } = true;
 
-    /// The engine's tuning kwargs for one direction: target language, noise
+    /// The engine's tuning for one direction: target language, noise
     /// reduction, and input transcription.
     internal TranslationOptions Options(Direction direction)
     {
