@@ -42,7 +42,7 @@ public sealed class CallRecorder : IDisposable
     const int MaxSkewFrames = 24_000;
 
     /// <summary>The size of the RIFF/WAVE header in front of the data.</summary>
-    const int HeaderSize = 44;
+    const int HeaderSize = WavFile.HeaderSize;
 
     readonly TimeProvider _time;
     readonly Feed _left;

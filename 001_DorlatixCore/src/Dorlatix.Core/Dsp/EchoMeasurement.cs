@@ -56,8 +56,8 @@ public static class EchoMeasurement
     private static double? AboveFloor(EchoRunLevels levels) =>
         levels.PlaybackDbfs - levels.FloorDbfs < BuriedMarginDb
             ? null
-            : PlausibleMarginDb * Math.Log10(Math.Pow(PlausibleMarginDb, levels.PlaybackDbfs / PlausibleMarginDb)
-                - Math.Pow(PlausibleMarginDb, levels.FloorDbfs / PlausibleMarginDb));
+            : 10 * Math.Log10(Math.Pow(10, levels.PlaybackDbfs / 10)
+                - Math.Pow(10, levels.FloorDbfs / 10));
 
     /// <summary>The level of each whole second of a run.</summary>
     public static double[] SecondLevels(ReadOnlySpan<float> samples, double sampleRate)

@@ -22,7 +22,7 @@ public sealed class JitterBuffer
     private int _dryFrames;
     private int _dryPhrase;
     private int _phrase;
-    private volatile int _writtenPhrase = -1;
+    private volatile int _writtenPhrase = NoPhrase;
 
     public JitterBuffer(int capacity, int prefill, int maxDepth, int hold = 0, int resumeWithin = 0)
     {

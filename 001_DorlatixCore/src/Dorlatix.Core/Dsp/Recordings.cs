@@ -24,8 +24,7 @@ public static partial class Recordings
         string stamp = at.ToLocalTime().ToString("yyyy-MM-dd HH.mm.ss", CultureInfo.InvariantCulture);
         string stem = $"Dorlatix {stamp} {myLanguage}→{theirLanguage}";
 
-        string path = Path.Combine(directory, stem + ".wav");
-        return path;
+        return Path.Combine(directory, stem + ".wav");
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public static class ToneDetector
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         if (samples.IsEmpty)
         {
-            return new ToneMeasurement(-120, 0);
+            return new ToneMeasurement(Pcm16.SilenceDbfs, 0);
         }
 
         double coefficient = 2 * Math.Cos(2 * Math.PI * frequency / sampleRate);
@@ -43,7 +43,7 @@ public static class ToneDetector
         // This buffer's mean square, which includes the tone, so the residual can only be smaller.
         double total = Math.Max((sumSquares / n) - power, 0);
         // The tone's power (amplitude squared over two), in dB.
-        double level = power > Floor ? 10 * Math.Log10(power) : -120;
+        double level = power > Floor ? 10 * Math.Log10(power) : Pcm16.SilenceDbfs;
         double snr = power > Floor ? 10 * Math.Log10(power / Math.Max(total, Floor)) : 0;
         return new ToneMeasurement(level, snr);
     }

@@ -134,7 +134,7 @@ public static class WavFile
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         ArgumentOutOfRangeException.ThrowIfNegative(dataBytes);
 
-        int byteRate = channels * 2;
+        int blockAlign = channels * 2;
 
         "RIFF"u8.CopyTo(destination);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[4..], (uint)(36 + dataBytes));
@@ -144,8 +144,8 @@ public static class WavFile
         BinaryPrimitives.WriteUInt16LittleEndian(destination[20..], 1);         // format tag: PCM
         BinaryPrimitives.WriteUInt16LittleEndian(destination[22..], (ushort)channels);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[24..], (uint)sampleRate);
-        BinaryPrimitives.WriteUInt32LittleEndian(destination[28..], (uint)((long)sampleRate * byteRate));
-        BinaryPrimitives.WriteUInt16LittleEndian(destination[32..], (ushort)byteRate); // block align
+        BinaryPrimitives.WriteUInt32LittleEndian(destination[28..], (uint)((long)sampleRate * blockAlign));
+        BinaryPrimitives.WriteUInt16LittleEndian(destination[32..], (ushort)blockAlign); // block align
         BinaryPrimitives.WriteUInt16LittleEndian(destination[34..], 16);        // bits per sample
         "data"u8.CopyTo(destination[36..]);
         BinaryPrimitives.WriteUInt32LittleEndian(destination[40..], (uint)dataBytes);
