@@ -58,7 +58,7 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
-        _log = new FileLog(AppPaths.Log, 5L * 1024 * 1024);
+        _log = new FileLog(AppPaths.Log, FileLog.MaxBytes);
         Log.Sink = _log.Write;
         Log.Info($"Dorlatix starting (pid {Environment.ProcessId}, API {ApiOrigin.Current})");
 

@@ -20,8 +20,7 @@ internal static class DevicesCommand
         try
         {
             using var channel = DorlatixAudioDriver.Open();
-            var status = channel.GetStatus();
-            return new DriverState(true, FormattableString.Invariant($"installed (interface {status.Version})"));
+            return new DriverState(true, FormattableString.Invariant($"installed (interface {channel.GetStatus().Version})"));
         }
         catch (Exception ex) when (DorlatixAudioDriver.IsNotInstalled(ex))
         {

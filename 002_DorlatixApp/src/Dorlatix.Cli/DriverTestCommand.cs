@@ -158,10 +158,10 @@ internal static class DriverTestCommand
             var (_, start, length) = LoopbackTestCommand.ToneRegion(captured, _captureRate, _seconds);
             var region = captured.AsSpan(start, length);
             var frequency = Frequency(region, _captureRate);
-            var gaps = CountGaps(region, 0.05f, (int)(MinimumGap.TotalSeconds * _captureRate));
-            var frequencyOk = frequency is { } f && Math.Abs(f - 1000.0) <= FrequencyTolerance;
+            var gaps = CountGaps(region, LoopbackTestCommand.OnsetThreshold, (int)(MinimumGap.TotalSeconds * _captureRate));
+            var frequencyOk = frequency is { } f && Math.Abs(f - LoopbackTestCommand.Frequency) <= FrequencyTolerance;
             output.WriteLine(FormattableString.Invariant(
-                $"frequency {(frequency is { } f2 ? $"{f2:F1} Hz" : "n/a")} (sent {1000.0:F0} Hz); gaps {gaps} (stretches of {MinimumGap.TotalMilliseconds:F0} ms or more below {20 * Math.Log10(0.05f):F0} dBFS)"));
+                $"frequency {(frequency is { } f2 ? $"{f2:F1} Hz" : "n/a")} (sent {LoopbackTestCommand.Frequency:F0} Hz); gaps {gaps} (stretches of {MinimumGap.TotalMilliseconds:F0} ms or more below {20 * Math.Log10(LoopbackTestCommand.OnsetThreshold):F0} dBFS)"));
             return healthy & frequencyOk && gaps == 0;
         }
     }

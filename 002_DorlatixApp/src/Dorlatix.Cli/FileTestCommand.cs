@@ -18,7 +18,7 @@ internal sealed class FileTestCommand
     public const int Failure = 1;
     public const int Refused = 2;
 
-    private const int WireRate = 24000;
+    private const int WireRate = TranslationSession.SampleRate;
     /// <summary>100 ms of audio at the wire rate.</summary>
     private const int ChunkSamples = WireRate / 10;
     private static readonly TimeSpan ReadyTimeout = TimeSpan.FromSeconds(20);
@@ -281,12 +281,12 @@ internal sealed class FileTestCommand
         // Measured from the first input transcript when it came no later than the event,
         // otherwise from the first speech sent.
         var transcribed = Interlocked.Read(ref _firstTranscriptAt);
-        var transcript = transcribed != 0 && transcribed <= at;
-        var start = transcript ? transcribed : Interlocked.Read(ref _firstSpeechSentAt);
+        var fromTranscript = transcribed != 0 && transcribed <= at;
+        var start = fromTranscript ? transcribed : Interlocked.Read(ref _firstSpeechSentAt);
         return at == 0 || start == 0
             ? "n/a"
             : string.Create(
                 CultureInfo.InvariantCulture,
-                $"{Stopwatch.GetElapsedTime(start, at).TotalSeconds:F2} s {(transcript ? "after speech was first transcribed" : "after the first speech sent (level)")}");
+                $"{Stopwatch.GetElapsedTime(start, at).TotalSeconds:F2} s {(fromTranscript ? "after speech was first transcribed" : "after the first speech sent (level)")}");
     }
 }

@@ -118,7 +118,7 @@ internal static class LoopbackTestCommand
             $"sent {Frequency:F0} Hz at {SentLevelDbfs:F1} dBFS; received {measurement.LevelDbfs:F1} dBFS ") + FormattableString.Invariant(
             $"({Math.Round(measurement.LevelDbfs - SentLevelDbfs, 1):+0.0;-0.0;0.0} dB), SNR {measurement.SnrDb:F1} dB over {count / sampleRate:F2} s"));
         output.WriteLine($"round-trip latency: {(latencyMs is { } ms
-            ? FormattableString.Invariant($"{ms:F0} ms (first captured sample above {MinimumSnrDb * Math.Log10(OnsetThreshold):F0} dBFS after the first rendered one)")
+            ? FormattableString.Invariant($"{ms:F0} ms (first captured sample above {20 * Math.Log10(OnsetThreshold):F0} dBFS after the first rendered one)")
             : "n/a (the tone never crossed the onset threshold)")}");
 
         if (levelOk && snrOk && onset >= 0)

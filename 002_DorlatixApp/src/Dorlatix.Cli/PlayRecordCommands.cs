@@ -89,7 +89,7 @@ internal static class PlayRecordCommands
         WavFile.WritePcm16(recorded, capture.SampleRate, options.Output);
         float peak = recorded.Length == 0 ? 0f : recorded.Max(Math.Abs);
         output.WriteLine(FormattableString.Invariant(
-            $"recorded {recorded.Length / capture.SampleRate:F2} s at {capture.SampleRate:F0} Hz, level {Pcm16.Dbfs(recorded):F1} dBFS RMS, peak {(peak > 0 ? 20 * Math.Log10(peak) : -120):F1} dBFS -> {Path.GetFullPath(options.Output)}"));
+            $"recorded {recorded.Length / capture.SampleRate:F2} s at {capture.SampleRate:F0} Hz, level {Pcm16.Dbfs(recorded):F1} dBFS RMS, peak {(peak > 0 ? 20 * Math.Log10(peak) : Pcm16.SilenceDbfs):F1} dBFS -> {Path.GetFullPath(options.Output)}"));
         if (stopped.Task.IsCompleted)
         {
             output.WriteLine($"error: capture stopped early: {stopped.Task.Result!.Message}");
@@ -107,7 +107,7 @@ internal static class PlayRecordCommands
         WavAudio wav = WavFile.Read(options.File);
         float peak = wav.Samples.Length == 0 ? 0f : wav.Samples.Max(Math.Abs);
         output.WriteLine(FormattableString.Invariant(
-            $"wav-info: {Path.GetFileName(options.File)} {wav.Duration:F2} s at {wav.SampleRate:F0} Hz, level {Pcm16.Dbfs(wav.Samples):F1} dBFS RMS, peak {(peak > 0 ? 20 * Math.Log10(peak) : -120):F1} dBFS"));
+            $"wav-info: {Path.GetFileName(options.File)} {wav.Duration:F2} s at {wav.SampleRate:F0} Hz, level {Pcm16.Dbfs(wav.Samples):F1} dBFS RMS, peak {(peak > 0 ? 20 * Math.Log10(peak) : Pcm16.SilenceDbfs):F1} dBFS"));
         return 0;
     }
 

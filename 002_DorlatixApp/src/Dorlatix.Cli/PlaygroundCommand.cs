@@ -40,15 +40,15 @@ internal sealed class PlaygroundCommand(PlaygroundOptions options, TextWriter ou
 
     private async Task<int> RunAsync(TranslationCredential credential, CancellationToken cancellationToken)
     {
-        var p = _options;
-        var config = new TranslatorConfig(credential, p.From, p.To)
+        var options = _options;
+        var config = new TranslatorConfig(credential, options.From, options.To)
         {
-            Microphone = p.Microphone,
-            Speaker = p.Speaker,
-            EchoCancellation = !p.NoEchoCancellation,
-            NoiseReduction = p.NoiseReduction,
-            TranscribeInput = !p.NoInputTranscripts,
-            SilenceGate = !p.NoSilenceGate,
+            Microphone = options.Microphone,
+            Speaker = options.Speaker,
+            EchoCancellation = !options.NoEchoCancellation,
+            NoiseReduction = options.NoiseReduction,
+            TranscribeInput = !options.NoInputTranscripts,
+            SilenceGate = !options.NoSilenceGate,
         };
         Playground playground;
         try

@@ -51,8 +51,7 @@ internal sealed class RunCommand
             return Refused;
         }
 
-        var command = new RunCommand(options, output);
-        return await command.RunAsync(credential, cancellationToken).ConfigureAwait(false);
+        return await new RunCommand(options, output).RunAsync(credential, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<int> RunAsync(TranslationCredential credential, CancellationToken cancellationToken)
@@ -159,9 +158,9 @@ internal sealed class RunCommand
     private static FileInputEndpoint OpenMicFile(string path)
     {
         var wav = WavFile.Read(path);
-        var tail = new float[wav.Samples.Length + (int)(wav.SampleRate * MicFilePadding.TotalSeconds)];
-        wav.Samples.CopyTo(tail, 0);
-        return new FileInputEndpoint(new WavAudio(tail, wav.SampleRate), Path.GetFileName(path));
+        var padded = new float[wav.Samples.Length + (int)(wav.SampleRate * MicFilePadding.TotalSeconds)];
+        wav.Samples.CopyTo(padded, 0);
+        return new FileInputEndpoint(new WavAudio(padded, wav.SampleRate), Path.GetFileName(path));
     }
 
     private async Task StartRecordingAsync(Translator translator)
@@ -272,7 +271,7 @@ internal sealed class RunCommand
             case TranslatorEvent.SignedOut:
                 // Exit 2: the token was refused. This is a refusal, not a failure.
                 _writer.Line("error: the relay rejected the token (4401); signed out");
-                _ended.TrySetResult(2);
+                _ended.TrySetResult(Refused);
                 break;
 
             case TranslatorEvent.DeviceLost lost:

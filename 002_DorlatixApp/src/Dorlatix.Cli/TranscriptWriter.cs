@@ -18,7 +18,7 @@ internal sealed class TranscriptWriter(TextWriter output)
     private readonly Lock _lock = new();
 
     /// <summary>The prefix of the line being written, or <c>null</c> when none is open.</summary>
-    private string? _open;
+    private string? _openPrefix;
 
     /// <summary>What was heard.</summary>
     public void Heard(string text, string? label = null) => Append(Prefix(HeardPrefix, label), text);
@@ -44,10 +44,10 @@ internal sealed class TranscriptWriter(TextWriter output)
     {
         using (_lock.EnterScope())
         {
-            if (_open is not null)
+            if (_openPrefix is not null)
             {
                 _output.WriteLine();
-                _open = null;
+                _openPrefix = null;
             }
         }
     }
@@ -59,7 +59,7 @@ internal sealed class TranscriptWriter(TextWriter output)
         var oneLine = text.ReplaceLineEndings(" ");
         using (_lock.EnterScope())
         {
-            if (_open != prefix)
+            if (_openPrefix != prefix)
             {
                 EndLine();
 
@@ -72,7 +72,7 @@ internal sealed class TranscriptWriter(TextWriter output)
                 }
 
                 _output.Write(prefix);
-                _open = prefix;
+                _openPrefix = prefix;
             }
 
             _output.Write(oneLine);

@@ -1,5 +1,5 @@
 using System.Net.Http;
-using M = Microsoft.Extensions.Hosting;
+using Hosting = Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Dispatching;
 using Dorlatix.App.ViewModels;
@@ -14,11 +14,11 @@ namespace Dorlatix.App.Services;
 /// Built on the Generic Host with its defaults disabled. Registrations stay lazy: nothing activates until a consumer resolves it.</summary>
 public static class AppHost
 {
-    public static M.IHost Build(DispatcherQueue uiQueue)
+    public static Hosting.IHost Build(DispatcherQueue uiQueue)
     {
         ArgumentNullException.ThrowIfNull(uiQueue);
 
-        var builder = M.Host.CreateApplicationBuilder(new M.HostApplicationBuilderSettings { DisableDefaults = true });
+        var builder = Hosting.Host.CreateApplicationBuilder(new Hosting.HostApplicationBuilderSettings { DisableDefaults = true });
         var services = builder.Services;
 
         services.AddSingleton(TimeProvider.System);

@@ -3,7 +3,7 @@ namespace Dorlatix.App.Services;
 /// <summary>Where the app keeps its files: per-user Roaming for settings, per-user Local for logs, updates and other data bound to this machine.</summary>
 public static class AppPaths
 {
-    /// <summary>Settings file: <c>%APPDATA%\Tungs\settings.json</c>.</summary>
+    /// <summary>Settings file: <c>%APPDATA%\Dorlatix\settings.json</c>.</summary>
     public static string Settings => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dorlatix", "settings.json");
 
     /// <summary>Local app directory, outside the roaming folder.</summary>

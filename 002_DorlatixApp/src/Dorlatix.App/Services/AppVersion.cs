@@ -73,10 +73,10 @@ public static class AppVersion
         var others = right.Split('.');
         for (var i = 0; i < Math.Min(parts.Length, others.Length); i++)
         {
-            var identifiers = int.TryParse(parts[i], out var value) && int.TryParse(others[i], out var otherValue)
+            var compared = int.TryParse(parts[i], out var value) && int.TryParse(others[i], out var otherValue)
                 ? value.CompareTo(otherValue)
                 : string.CompareOrdinal(parts[i], others[i]);
-            if (identifiers != 0) return identifiers;
+            if (compared != 0) return compared;
         }
         return parts.Length.CompareTo(others.Length);
     }

@@ -228,7 +228,7 @@ public sealed partial class Telemetry : ITelemetry, IDisposable
                 var other => JsonValue.Create(Convert.ToString(other, CultureInfo.InvariantCulture)),
             };
 
-        var result = new JsonObject
+        return new JsonObject
         {
             ["type"] = type,
             ["messageId"] = Guid.NewGuid().ToString(),
@@ -244,7 +244,6 @@ public sealed partial class Telemetry : ITelemetry, IDisposable
             },
             [field] = props,
         };
-        return result;
     }
 
     private static string Timestamp(DateTimeOffset at) =>

@@ -221,8 +221,8 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Which row the credential picker shows — 0 for Option 1 (the key), 1 for Option 2 (the
-    /// minutes) — bound two-way to a <c>ListView</c> rather than a pair of booleans, because
+    /// Which row the credential picker shows — 0 for the key, 1 for the
+    /// minutes — bound two-way to a <c>ListView</c> rather than a pair of booleans, because
     /// the list is what makes Left and Right move within it without any key handling of our own.
     /// </summary>
     public int CredentialChoiceIndex
@@ -302,15 +302,15 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
         {
             var verdict = await _probeKey(trimmed, cancellationToken);
             // Valid or not, the user keyed something in.
-            var probeResult = verdict.Status == OpenAiKeyStatus.Valid;
+            var valid = verdict.Status == OpenAiKeyStatus.Valid;
             var probeDetail = Telemetry.Scrub(verdict.Detail);
-            var keyEvent = new Dictionary<string, object> { ["valid"] = probeResult };
-            if (!probeResult && probeDetail.Length > 0)
+            var keyEvent = new Dictionary<string, object> { ["valid"] = valid };
+            if (!valid && probeDetail.Length > 0)
             {
                 keyEvent["reason"] = probeDetail;
             }
             _telemetry.Track("API Key Entered", keyEvent);
-            if (!probeResult)
+            if (!valid)
             {
                 Log.Warn($"OpenAI key check: {verdict.Status} {probeDetail}");
                 return Failure.AccountText(verdict.Status switch
@@ -984,7 +984,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var minutesBefore = Account?.SecondsRemaining;
+        var secondsBefore = Account?.SecondsRemaining;
         PlanStartBusy = true;
         PlanStartOutcome outcome;
         try
@@ -1000,7 +1000,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
         // Only a plan that started has a balance worth waiting for.
         if (outcome == PlanStartOutcome.Started)
         {
-            await SettleBalanceAsync(minutesBefore, System.Threading.CancellationToken.None);
+            await SettleBalanceAsync(secondsBefore, System.Threading.CancellationToken.None);
         }
     }
 
@@ -1092,7 +1092,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
     {
         var cancellationToken = source.Token;
         var deadline = _time.GetUtcNow() + PlanStartWatchLifetime;
-        var minutesBefore = Account?.SecondsRemaining;
+        var secondsBefore = Account?.SecondsRemaining;
         try
         {
             while (_time.GetUtcNow() < deadline)
@@ -1103,7 +1103,7 @@ public sealed partial class AccountViewModel : ObservableObject, IDisposable
                 {
                     // The trial is over, so the remembered failure no longer applies.
                     PlanStartFailure = null;
-                    await SettleBalanceAsync(minutesBefore, cancellationToken);
+                    await SettleBalanceAsync(secondsBefore, cancellationToken);
                     break;
                 }
             }

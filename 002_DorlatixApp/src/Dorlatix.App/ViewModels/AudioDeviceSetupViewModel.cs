@@ -160,13 +160,13 @@ public sealed partial class AudioDeviceSetupViewModel : ObservableObject {
             }
 
             // Exit code 0 doesn't mean Windows has taken it yet.
-            var input = await _installer.DeviceAppearedAsync("Dorlatix Microphone", AudioDeviceKind.Recording, cancellationToken);
-            if (input) {
-                input = await _installer.DeviceAppearedAsync("Dorlatix Speaker", AudioDeviceKind.Playback, cancellationToken);
+            var appeared = await _installer.DeviceAppearedAsync("Dorlatix Microphone", AudioDeviceKind.Recording, cancellationToken);
+            if (appeared) {
+                appeared = await _installer.DeviceAppearedAsync("Dorlatix Speaker", AudioDeviceKind.Playback, cancellationToken);
             }
 
             _devices.Refresh();
-            if (!input) {
+            if (!appeared) {
                 Fail(L10n.Get("The installer failed."), "device not found", cancelled: false);
                 return;
             }

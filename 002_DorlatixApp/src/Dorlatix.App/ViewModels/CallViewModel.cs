@@ -14,8 +14,7 @@ using Dorlatix.Core.Translation;
 
 namespace Dorlatix.App.ViewModels;
 
-/// The call and the account state around it. Swift: CallController, plus
-/// the account parts of AppState.
+/// The call and the account state around it.
 public sealed partial class CallViewModel : ObservableObject
 {
     private readonly TranslatorFactory _createTranslator;
@@ -41,16 +40,14 @@ public sealed partial class CallViewModel : ObservableObject
     public event EventHandler<AppCredentials>? SigningOut;
 
     /// True when the account may only translate with the user's own key.
-    /// Swift: AppState.mustUseOwnKey.
     public bool MustUseOwnKey =>
         Account?.GrandfatheredLicenseOnly == true;
 
-    /// Swift: AppState.preferOwnKey.
     public bool PreferOwnKey =>
         MustUseOwnKey || (_settings.Current.PreferOwnKey ?? true);
 
     /// The credential a new session would use, and the reason it would be
-    /// refused if there is none. Swift: CallController.credentialDecision.
+    /// refused if there is none.
     public CredentialDecision CredentialDecision =>
         Credentials.Resolve(Account, PreferOwnKey);
 
@@ -58,23 +55,21 @@ public sealed partial class CallViewModel : ObservableObject
     /// badge, the warning colour, and the status line.
     public bool UsingByok => CredentialDecision.Credential is TranslationCredential.OpenAiKey;
 
-    /// Swift: CallController.isLive - the call is running and translating, as
+    /// The call is running and translating, as
     /// opposed to running but beyond what the account allows.
     public bool IsLive => State == TranslatorState.Live;
 
     public bool CanStart => !IsRunning && CanBuildCall && !SubscriptionTrialCapped;
 
     /// The virtual devices are there and a credential the translator would
-    /// accept, whether it is the account's or the user's own. Swift: canStart.
+    /// accept, whether it is the account's or the user's own.
     private bool CanBuildCall =>
         VirtualDevicesPresent && !CredentialDecision.IsRefused;
 
-    /// Swift: AppState.trialEnded.
     public bool TrialEnded =>
         Account is { Trial: true, SecondsRemaining: <= 0 };
 
-    /// The account is in a subscription's trial. Swift:
-    /// AppState.inSubscriptionTrial.
+    /// The account is in a subscription's trial.
     public bool InSubscriptionTrial =>
         Account?.InSubscriptionTrial == true;
 
@@ -85,15 +80,13 @@ public sealed partial class CallViewModel : ObservableObject
 
     /// Out of minutes: off the free trial, out of money, using Dorlatix' own
     /// minutes. The user's own key is what lets them keep translating.
-    /// Swift: AppState.minutesExhausted.
     public bool MinutesExhausted =>
         Credentials.HasToken && !UsingByok && !MustUseOwnKey
         && Account is { Trial: false, ShouldStartPassthrough: true };
 
-    /// Swift: AppState.outOfMinutes.
     public bool OutOfMinutes => MinutesExhausted;
 
-    /// Swift: AppState.signOut. The call drops to passthrough first: the
+    /// The call drops to passthrough first: the
     /// relay credential leaves with the token.
     public void SignOut(SignOutReason reason)
     {
@@ -119,8 +112,7 @@ public sealed partial class CallViewModel : ObservableObject
         nameof(SubscriptionTrialCapped),
     ];
 
-    /// Swift: the AppState.objectWillChange to CallController.objectWillChange
-    /// hop. Start Translating switches to the chosen credential the moment
+    /// Start Translating switches to the chosen credential the moment
     /// the toggle flips instead of only after the next account refresh.
     public void NotifyCredentialChoiceChanged()
     {
@@ -181,8 +173,7 @@ public sealed partial class CallViewModel : ObservableObject
 
     public string? RunningToken { get; private set; }
 
-    /// Ask the window to open the paywall. Swift: openPricing notifications,
-    /// posted by AppController.
+    /// Ask the window to open the paywall.
     public event EventHandler? PricingRequested;
 
     public CaptionFeed Captions { get; }
@@ -276,7 +267,7 @@ public sealed partial class CallViewModel : ObservableObject
             return Task.CompletedTask;
         }
 
-        // Swift: a second stop for the same translator joins the first
+        // A second stop for the same translator joins the first
         // instead of starting another teardown; a different translator is a
         // new stop and gets one of its own.
         if (_stopping is { } current && ReferenceEquals(_stoppingTranslator, translator))
@@ -292,7 +283,7 @@ public sealed partial class CallViewModel : ObservableObject
     {
         try
         {
-            // Swift: stop the recording before the stream underneath it
+            // Stop the recording before the stream underneath it
             // goes away, so the file is finished while Finish is still
             // possible.
             await StopRecordingCoreAsync(translator);
@@ -353,30 +344,29 @@ public sealed partial class CallViewModel : ObservableObject
                 break;
             case TranslatorEvent.Balance { } b:
                 // Counts the account's time down between refreshes.
-                // Swift: relaySecondsRemaining.
                 if (Account is not null)
                 {
                     Account = Account.WithRelayBalance(b.SecondsRemaining);
                 }
                 break;
             case TranslatorEvent.SignedOut:
-                // Swift: the relay rejected the token.
+                // The relay rejected the token.
                 SignOut(SignOutReason.RelayRejected);
                 break;
             case TranslatorEvent.WaitingForTranslation w:
                 NoteWaiting(w.Direction, w.Waiting);
                 break;
-            case TranslatorEvent.DeviceLost devices:
-                // Swift: routeChanged marks the reconnect line even while
+            case TranslatorEvent.DeviceLost lost:
+                // A lost device marks the reconnect line even while
                 // the machinery quietly brings the path back.
-                NoteDeviceLost(devices.Direction, true);
+                NoteDeviceLost(lost.Direction, true);
                 break;
-            case TranslatorEvent.DeviceRestarted devices:
-                NoteDeviceLost(devices.Direction, false);
+            case TranslatorEvent.DeviceRestarted restart:
+                NoteDeviceLost(restart.Direction, false);
                 if (_translator is { } restarted)
                 {
                     // The route may have switched to a loudspeaker (or
-                    // back to headphones). Swift: echoRiskDirections.
+                    // back to headphones).
                     NoteEchoRisk(restarted);
                 }
                 break;
@@ -386,18 +376,17 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    // MARK: Record a call
+    // Record a call
 
-    /// Swift: CallController.isRecording.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(RecordHelp), nameof(HasSavedRecording))]
     public partial bool IsRecording { get; private set; }
 
-    /// The recording clock beside the button. Swift: recordingClock.
+    /// The recording clock beside the button.
     [ObservableProperty]
     public partial string RecordingClock { get; private set; } = string.Empty;
 
-    /// Swift: the activation notification that opens the save panel.
+    /// The recording just saved, for the panel that opens it.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSavedRecording))]
     public partial SavedRecording? LastSaved { get; private set; }
@@ -426,7 +415,7 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    /// Swift: dismissSavedRecording, after the sheet's Done.
+    /// After the sheet's Done.
     [RelayCommand]
     private void DismissSavedRecording() => LastSaved = null;
 
@@ -479,7 +468,7 @@ public sealed partial class CallViewModel : ObservableObject
         IsRecording = false;
         RecordingClock = string.Empty;
 
-        // Swift: the save sheet runs from this await, so the recording a
+        // The save sheet runs from this await, so the recording a
         // call end stops still gets its sheet once the call is down.
         var saved = await translator.StopRecordingAsync();
         if (saved is not null)
@@ -495,7 +484,6 @@ public sealed partial class CallViewModel : ObservableObject
     }
 
     /// Model and language changes only take effect on the next connection.
-    /// Swift: CallController.restart.
     public async Task RestartAsync()
     {
         if (IsRunning)
@@ -507,7 +495,7 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    /// Swift: CallController.apply(_ audio:). Both levels go out together -
+    /// Both levels go out together -
     /// separate sends would let the engine read "on" before the level.
     public void ApplyVoiceOverLevels()
     {
@@ -522,14 +510,12 @@ public sealed partial class CallViewModel : ObservableObject
             duckDb: s.Ducking ? s.DuckLevel : null);
     }
 
-    /// Swift: CallController.resumeTranslation - the passthrough card's button.
+    /// The passthrough card's button.
     public void ResumeTranslation() => _translator?.ResumeTranslation();
 
     /// A call ended, with how long it was live and who ended it.
-    /// Swift: onTranslatorStopped.
     public event EventHandler<CallEndedEventArgs>? CallEnded;
 
-    /// Swift: the beginningSession half of AppState.beginCall.
     private void BeginSession()
     {
         _sessionBegan = _time.GetUtcNow();
@@ -542,7 +528,6 @@ public sealed partial class CallViewModel : ObservableObject
         _telemetry.Track("Session Started", Languages(_sessionSettings));
     }
 
-    /// Swift: AppState.callEnded, minus the window close.
     private void EndSession(SpeechTotals speech)
     {
         if (_sessionBegan is not { } began)
@@ -571,7 +556,6 @@ public sealed partial class CallViewModel : ObservableObject
         CallEnded?.Invoke(this, new CallEndedEventArgs(duration, _sessionEndedBy));
     }
 
-    /// Swift: the call.status?.state == .live check in stateObservation.
     private void NoteState(TranslatorState state)
     {
         if (state == TranslatorState.Live)
@@ -583,7 +567,7 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    /// Swift: AppState.showCallFailure. Session Failed fires regardless of
+    /// Session Failed fires regardless of
     /// reason, with the reason alongside.
     private void Fail(FailureReason reason)
     {
@@ -630,7 +614,7 @@ public sealed partial class CallViewModel : ObservableObject
         _ => L10n.Get("Error"),
     };
 
-    /// Swift: CallController.StateTone. Orbit colour and accessibility trait
+    /// Orbit colour and accessibility trait
     /// are both derived from this; a separate ThemeKey would invite the two
     /// to drift.
     public StateTone StateTone => State switch
@@ -643,7 +627,7 @@ public sealed partial class CallViewModel : ObservableObject
         _ => StateTone.Failed,
     };
 
-    /// One line for the window under the orbit. Swift: CallController.statusText.
+    /// One line for the window under the orbit.
     public string StatusText
     {
         get
@@ -655,8 +639,8 @@ public sealed partial class CallViewModel : ObservableObject
                 // past one.
                 return declined;
             }
-            // Swift: CallController.statusText, which shows the subscription-
-            // trial copy instead of the out-of-minutes copy while the allowance
+            // The subscription-trial copy shows
+            // instead of the out-of-minutes copy while the allowance
             // is still counting.
             if (MinutesExhausted && !InSubscriptionTrial)
             {
@@ -667,7 +651,7 @@ public sealed partial class CallViewModel : ObservableObject
             if (IsRunning && _lost.Count > 0)
             {
                 // Ahead of Connecting's generic line: this one names what
-                // went away. Swift: CallController.statusText.
+                // went away.
                 return _lost.Contains(Direction.Outgoing)
                     ? L10n.Get("Reconnecting — your microphone was disconnected")
                     : L10n.Get("Reconnecting — your speaker was disconnected");
@@ -705,11 +689,10 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    /// Swift: StateBanner.isWarning(callStatus) on the status line's channel.
     public bool StatusIsWarning => IsRunning && CallHint is { } hint && StatusText == hint;
 
     /// What is wrong with the call app's choice of devices, or the echo
-    /// risk, while the call runs. Swift: CallController.callHint.
+    /// risk, while the call runs.
     private string? CallHint
     {
         get
@@ -737,7 +720,7 @@ public sealed partial class CallViewModel : ObservableObject
 
     private readonly HashSet<Direction> _waiting = [];
 
-    /// Swift: waitingDirections - the directions whose speech has not come
+    /// The directions whose speech has not come
     /// back translated yet.
     private void NoteWaiting(Direction direction, bool waiting)
     {
@@ -760,17 +743,16 @@ public sealed partial class CallViewModel : ObservableObject
     }
 
     /// The directions whose device has been lost, and the reconnect they are
-    /// probably on. Swift: lostDevices.
+    /// probably on.
     private readonly HashSet<Direction> _lost = [];
 
-    /// What the call app never took a device for. Swift: unusedVirtualDevices.
+    /// What the call app never took a device for.
     private (bool Microphone, bool Speaker) _unused;
 
-    /// Swift: echoRiskDirections nonempty - cancellation refused a named
+    /// Cancellation refused a named
     /// speaker and nothing holds it off.
     private bool _echoRisk;
 
-    /// Swift: noteDeviceLost.
     private void NoteDeviceLost(Direction direction, bool lost)
     {
         if (lost ? _lost.Add(direction) : _lost.Remove(direction))
@@ -779,7 +761,6 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    /// Swift: forgetLostDevices.
     private void ForgetLostDevices(TranslatorState state)
     {
         if ((_lost.Count > 0 && state is TranslatorState.Idle or TranslatorState.Live or TranslatorState.Failed))
@@ -803,7 +784,7 @@ public sealed partial class CallViewModel : ObservableObject
 
     private static readonly PropertyChangedEventArgs StatusIsWarningChanged = new(nameof(StatusIsWarning));
 
-    /// Swift: noteVirtualDevicesUnused. Re-handing the same pair is not a
+    /// Re-handing the same pair is not a
     /// change.
     private void NoteVirtualDevicesUnused(bool microphone, bool speaker)
     {
@@ -814,7 +795,7 @@ public sealed partial class CallViewModel : ObservableObject
         }
     }
 
-    /// Swift: noteEchoRisk - echo cancellation is asked for, the speaker is
+    /// Echo cancellation is asked for, the speaker is
     /// a loudspeaker, and cancellation is not running.
     private void NoteEchoRisk(Translator translator)
     {
@@ -843,7 +824,7 @@ public sealed partial class CallViewModel : ObservableObject
     public string CaptionsPlaceholder => IsRunning ? L10n.Get("Listening…") : L10n.Get("Nothing yet");
     public string StartStopLabel => IsRunning ? L10n.Get("Stop Translating") : L10n.Get("Start Translating");
 
-    // MARK: Balance display (AppState.refreshPortal / applyAccount)
+    // Balance display
 
     public string MinutesText => Account switch
     {
@@ -869,14 +850,13 @@ public sealed partial class CallViewModel : ObservableObject
         null => Credentials.HasToken ? L10n.Get("Account") : string.Empty,
     };
 
-    /// Swift: AppState.renewalDate.
     public DateTimeOffset? RenewalDate =>
         Account?.RenewsAt is > 0 and { } epoch
             ? TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeSeconds(epoch), _time.LocalTimeZone)
             : null;
 
     /// "Renews Dec 31, 2026" / "Ends Dec 31, 2026" - null until a subscriber
-    /// has a date to show. Swift: mainAccountPanel's renewText.
+    /// has a date to show.
     public string? RenewalText
     {
         get
@@ -895,15 +875,14 @@ public sealed partial class CallViewModel : ObservableObject
 
     public bool ShowRenewal => RenewalText is not null;
 
-    // MARK: Card failure (AppState.cardDeclinedBanner)
+    // Card failure
 
-    /// Swift: AccountSnapshot.cardFailure.
     public bool CardFailed => Account?.CardFailed == true;
 
     /// The warning under the balance badge: what a declined card means and
     /// where to fix it. Shown even with own-key ready - it is about the
     /// subscription or the minutes on the account, not about a call that
-    /// would fail today. Swift: AppState.cardDeclinedBanner.
+    /// would fail today.
     public string? CardDeclinedText => Account switch
     {
         { CardFailed: true, Subscription: true } =>
@@ -913,7 +892,7 @@ public sealed partial class CallViewModel : ObservableObject
         _ => null,
     };
 
-    /// Swift: AppState.showManageBilling - only when the card failed and the
+    /// Only when the card failed and the
     /// account has a billing customer id.
     public bool ShowManageBilling =>
         Account is { StripeCustomerId: not null, CardFailed: true };

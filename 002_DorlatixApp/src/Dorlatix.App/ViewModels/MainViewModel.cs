@@ -439,7 +439,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         && Call.Account?.CancelAtPeriodEnd != true;
 
     public Task StartPlanFromAccountCardAsync() => ShowAccountStartPlan
-        ? Account.StartPlanNowCommand.ExecuteAsync("account_card")
+        ? Account.StartPlanNowCommand.ExecuteAsync(AccountViewModel.AccountCardSource)
         : Task.CompletedTask;
 
     public bool ShowAccountPlanStartMessage => Call.InSubscriptionTrial

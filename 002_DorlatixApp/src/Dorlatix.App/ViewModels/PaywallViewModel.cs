@@ -581,20 +581,20 @@ public sealed partial class PaywallViewModel : ObservableObject, IDisposable
     void OtherPaymentOptions()
     {
         PixDeclined = true;
-        VersionChanged();
+        PaymentChanged();
     }
 
     [RelayCommand]
     void PayWithPix()
     {
         PixDeclined = false;
-        VersionChanged();
+        PaymentChanged();
     }
 
     /// <summary>
     /// The payment just changed: the session follows the payment that will now be asked for.
     /// </summary>
-    void VersionChanged()
+    void PaymentChanged()
     {
         if (Session is { } session) Session = session with { Offer = Payment };
         NotifyText();

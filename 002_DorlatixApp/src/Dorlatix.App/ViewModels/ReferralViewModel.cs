@@ -282,8 +282,8 @@ public sealed partial class ReferralViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var age = (_time.GetUtcNow() - DateTimeOffset.UnixEpoch).TotalSeconds;
-        var wait = Math.Min(shownAt + Referral.BannerLifetime.TotalSeconds - age, MaximumWait.TotalSeconds);
+        var nowSeconds = (_time.GetUtcNow() - DateTimeOffset.UnixEpoch).TotalSeconds;
+        var wait = Math.Min(shownAt + Referral.BannerLifetime.TotalSeconds - nowSeconds, MaximumWait.TotalSeconds);
 
         if (wait <= 0)
         {

@@ -58,13 +58,13 @@ public sealed partial class TranslateButton : UserControl
 
     private void ShowBusy(string? busyTitle)
     {
-        bool running = !string.IsNullOrEmpty(busyTitle);
-        string label = running ? busyTitle! : L10n.Get("Start Translating");
+        bool busy = !string.IsNullOrEmpty(busyTitle);
+        string label = busy ? busyTitle! : L10n.Get("Start Translating");
         this.StartText.Text = label;
         AutomationProperties.SetName(this.StartButton, label);
-        this.StartButton.IsHitTestVisible = !running;
-        this.BusyRing.IsActive = running;
-        this.BusyRing.Visibility = Palette.Show(running);
-        this.IdleIcon.Visibility = Palette.Show(!running);
+        this.StartButton.IsHitTestVisible = !busy;
+        this.BusyRing.IsActive = busy;
+        this.BusyRing.Visibility = Palette.Show(busy);
+        this.IdleIcon.Visibility = Palette.Show(!busy);
     }
 }

@@ -34,8 +34,7 @@ namespace Dorlatix.App.Views.Main
 
         private static void OnIsWideChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var panel = (CallPanel)sender;
-            VisualStateManager.GoToState(panel, (bool)e.NewValue ? "Wide" : "Narrow", false);
+            VisualStateManager.GoToState((CallPanel)sender, (bool)e.NewValue ? "Wide" : "Narrow", false);
         }
     }
 }

@@ -19,6 +19,6 @@ public sealed partial class PaywallPanel : UserControl
 
     public MainViewModel ViewModel { get; }
 
-    private void OnVersionClick(object sender, RoutedEventArgs e) =>
+    private void OnPaymentClick(object sender, RoutedEventArgs e) =>
         DispatcherQueue.TryEnqueue(() => _focus.Focus(CheckoutButton));
 }
