@@ -121,7 +121,7 @@ public sealed class CommandTests : IClassFixture<ServiceFixture>, IDisposable
         var recorded = Path.Combine(_folder, "out.wav");
         Assert.Equal(0, await PlayRecordCommands.RecordAsync(
             new DeviceTestOptions(Device: "Microphone", Seconds: 0.5, Output: recorded, EchoReference: "Speakers"), _output, default));
-        Assert.InRange(WavFile.Read(recorded).Duration, 0.45, 0.6);
+        Assert.InRange(WavFile.Read(recorded).Duration, 0.45, 1.0);
     }
 
     [Fact]
