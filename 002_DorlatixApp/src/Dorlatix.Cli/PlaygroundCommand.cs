@@ -40,15 +40,14 @@ internal sealed class PlaygroundCommand(PlaygroundOptions options, TextWriter ou
 
     private async Task<int> RunAsync(TranslationCredential credential, CancellationToken cancellationToken)
     {
-        var options = _options;
-        var config = new TranslatorConfig(credential, options.From, options.To)
+        var config = new TranslatorConfig(credential, _options.From, _options.To)
         {
-            Microphone = options.Microphone,
-            Speaker = options.Speaker,
-            EchoCancellation = !options.NoEchoCancellation,
-            NoiseReduction = options.NoiseReduction,
-            TranscribeInput = !options.NoInputTranscripts,
-            SilenceGate = !options.NoSilenceGate,
+            Microphone = _options.Microphone,
+            Speaker = _options.Speaker,
+            EchoCancellation = !_options.NoEchoCancellation,
+            NoiseReduction = _options.NoiseReduction,
+            TranscribeInput = !_options.NoInputTranscripts,
+            SilenceGate = !_options.NoSilenceGate,
         };
         Playground playground;
         try
